@@ -1,0 +1,50 @@
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+
+namespace VeldeRo.App.Services;
+
+/// <summary>
+/// Opaque storage for sensitive config values; the implementation is chosen per platform.
+/// </summary>
+public static class SecretStore
+{
+    /// <summary>
+    /// Chosen once at type initialisation; all callers share the one store.
+    /// </summary>
+    public static ISecretStore Instance { get; } = OperatingSystem.IsWindows()
+        ? new DpapiSecretStore()
+        : new FileSecretStore();
+}
+
+/// <summary>
+/// Windows DPAPI wrapper (CurrentUser scope: bound to the local Windows login).
+/// </summary>
+[SupportedOSPlatform("windows")]
+public sealed class DpapiSecretStore : ISecretStore
+{
+    /// <summary>
+    /// CurrentUser scope means the bytes only decrypt under the same Windows user that saved them.
+    /// </summary>
+    public byte[] Load(string path) =>
+        ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser);
+
+    public void Save(string path, byte[] plaintext) =>
+        File.WriteAllBytes(path, ProtectedData.Protect(plaintext, null, DataProtectionScope.CurrentUser));
+}
+
+/// <summary>
+/// Non-Windows fallback: plaintext with owner-only permissions.
+/// </summary>
+public sealed class FileSecretStore : ISecretStore
+{
+    public byte[] Load(string path) => File.ReadAllBytes(path);
+
+    public void Save(string path, byte[] plaintext)
+    {
+        File.WriteAllBytes(path, plaintext);
+        // File.SetUnixFileMode is unsupported on Windows, so the guard keeps this class usable
+        // there.
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+    }
+}

@@ -1,0 +1,10 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using VeldeRo.App.MeshCore;
+
+namespace VeldeRo.App.ViewModels;
+
+/// <summary>
+/// Feed row (Sender + Body + Time).
+/// </summary>
+public sealed record MessageRow(string Sender, string Body, string Time);

@@ -1,0 +1,132 @@
+using VeldeRo.App.Services;
+using VeldeRo.App.ViewModels;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+
+namespace VeldeRo.App.Views;
+
+/// <summary>
+/// Combat-Log (Slice 5): Spalten + Total-Zeile + Spell-Aufklapp-Liste.
+/// </summary>
+public partial class CombatView : UserControl
+{
+    public CombatView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Zeile je Kämpfer: Rang, Name, Zahlenspalten, Anteilsbalken und aufklappbare Spell-Liste.
+    /// </summary>
+    private static Control BuildCombatantRow()
+    {
+        // Column 4 is 118 wide to match the fixed Width of the share bar. The name cell takes all
+        // remaining width, so long names are cut with an ellipsis rather than pushing the figures
+        // aside.
+        var columns = new Grid { ColumnDefinitions = new ColumnDefinitions("*,74,66,44,118,66,58,66") };
+
+        var rank = new TextBlock { FontSize = 11.5, Width = 16, VerticalAlignment = VerticalAlignment.Center };
+        rank.Classes.Add("mono");
+        rank.Classes.Add("dim");
+        rank.Bind(TextBlock.TextProperty, new Binding("Rank"));
+
+        var name = new TextBlock
+        {
+            FontSize = 12.5,
+            FontWeight = FontWeight.SemiBold,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        // The accent2 class is present only while IsSelf is true.
+        name.BindClass("accent2", new Binding("IsSelf"), null);
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+
+        var nameCell = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        Grid.SetColumn(nameCell, 0);
+        nameCell.Children.Add(rank);
+        nameCell.Children.Add(name);
+        columns.Children.Add(nameCell);
+
+        columns.Children.Add(NumberCell(1, "DamageText", 12.5, false));
+        columns.Children.Add(NumberCell(2, "DpsText", 12.5, true));
+        columns.Children.Add(NumberCell(3, "ShareText", 11.5, true));
+
+        var fill = new Border
+        {
+            Height = 9,
+            CornerRadius = new CornerRadius(3),
+            HorizontalAlignment = HorizontalAlignment.Left,
+            BorderThickness = new Thickness(1)
+        };
+        SetResource(fill, Border.BackgroundProperty, "PrimaryBtnBg");
+        SetResource(fill, Border.BorderBrushProperty, "AccentLine40");
+        // The fill is aligned left, so its width comes straight from BarWidth and grows from the
+        // left edge. The 1px borders leave 116 of the bar's 118 for the fill.
+        fill.Bind(Layoutable.WidthProperty, new Binding("BarWidth"));
+
+        var bar = new Border
+        {
+            Height = 9,
+            CornerRadius = new CornerRadius(3),
+            Margin = new Thickness(8, 0, 4, 0),
+            BorderThickness = new Thickness(1),
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Width = 118,
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = fill
+        };
+        SetResource(bar, Border.BackgroundProperty, "Bg2");
+        SetResource(bar, Border.BorderBrushProperty, "Line2");
+        Grid.SetColumn(bar, 4);
+        columns.Children.Add(bar);
+
+        columns.Children.Add(NumberCell(5, "HealText", 12.5, false));
+        columns.Children.Add(NumberCell(6, "HpsText", 12.5, true));
+        columns.Children.Add(NumberCell(7, "TakenText", 12.5, true));
+
+        var spells = new ItemsControl
+        {
+            Margin = new Thickness(16, 1, 0, 1),
+            ItemTemplate = new FuncDataTemplate<SpellRowVm>((_, _) => BuildSpellRow())
+        };
+        spells.Bind(ItemsControl.ItemsSourceProperty, new Binding("Spells"));
+        // The spell list is always built but shown only while IsExpanded is true.
+        spells.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
+
+        var content = new StackPanel { Spacing = 5 };
+        content.Children.Add(columns);
+        content.Children.Add(spells);
+
+        var row = new Border
+        {
+            BorderThickness = new Thickness(0, 0, 0, 1),
+            Padding = new Thickness(10, 7, 10, 7),
+            Child = content
+        };
+        SetResource(row, Border.BorderBrushProperty, "Line");
+        return row;
+    }
+
+    private static TextBlock NumberCell(int column, string path, double fontSize, bool dim)
+    {
+        var cell = new TextBlock { FontSize = fontSize, TextAlignment = TextAlignment.Right };
+        cell.Classes.Add("mono");
+        if (dim)
+            cell.Classes.Add("dim");
+        cell.Bind(TextBlock.TextProperty, new Binding(path));
+        Grid.SetColumn(cell, column);
+        return cell;
+    }
+
+    private static void SetResource(StyledElement target, AvaloniaProperty property, string key)
+    {
+        // Binding to the resource observable keeps the brush in step when the resource changes,
+        // rather than copying its value once.
+        target.Bind(property, target.GetResourceObservable(key));
+    }
+}

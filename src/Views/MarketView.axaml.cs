@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace VeldeRo.App.Views;
+
+public partial class MarketView : UserControl
+{
+    /// <summary>
+    /// Loads the markup; its bindings expect a MainWindowModel DataContext.
+    /// </summary>
+    public MarketView() => InitializeComponent();
+}
