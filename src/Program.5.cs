@@ -28,12 +28,12 @@ partial class Program
     /// These helpers take an explicit timestamp so checks can order packets in time. The other
     /// helpers stamp packets with UtcNow.
     /// </summary>
-    static CapturedPacket EvAt(string name, System.DateTime utc, System.Collections.Generic.Dictionary<byte, object?> p) => new(utc, "EVENT", 0x00, name, p);
+    static CapturedPacket Packet(string name, System.DateTime utc, System.Collections.Generic.Dictionary<byte, object?> p) => new(utc, "EVENT", 0x00, name, p);
     static CapturedPacket ResponseAt(string name, System.DateTime utc, System.Collections.Generic.Dictionary<byte, object?> p) => new(utc, "RESPONSE", 0x00, name, p);
     static CapturedPacket EvT(string name, System.DateTime utc, System.Collections.Generic.Dictionary<byte, object?> p) => new(utc, "EVENT", 0, name, p);
     /// <summary>
     /// Builds a NewCharacter event with code 29 at the given time.
     /// </summary>
-    static CapturedPacket Catch(System.DateTime utc, System.Collections.Generic.Dictionary<byte, object?> p) => new(utc, "EVENT", 29, "NewCharacter", p);
-    static EntityRegistry.CharacterSighting CDet(long id, string name, string guild, System.DateTime utc) => new(id, name, guild, utc);
+    static CapturedPacket CharacterPacket(System.DateTime utc, System.Collections.Generic.Dictionary<byte, object?> p) => new(utc, "EVENT", 29, "NewCharacter", p);
+    static EntityRegistry.CharacterSighting Sighting(long id, string name, string? guild, System.DateTime utc) => new(id, name, guild, utc);
 }

@@ -10,12 +10,12 @@ partial class Program
     /// a later PASS never restores it.
     /// </summary>
     private static void Check(string name, bool ok, string detail, ref IslandChecks a) { System.Console.WriteLine($"island-timers-check: {name} {(ok ? "PASS" : "FAIL")}{(detail.Length > 0 ? " - " + detail : "")}"); a.pass &= ok; }
-    static CapturedPacket Ev(string name, System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "EVENT", 0, name, p);
+    static CapturedPacket EventPacket(string name, System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "EVENT", 0, name, p);
     /// <summary>
     /// Requests and responses are built with code 0x49 and events with code 0.
     /// </summary>
-    static CapturedPacket Req(string name, System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "REQUEST", 0x49, name, p);
-    static CapturedPacket Resp(string name, System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "RESPONSE", 0x49, name, p);
+    static CapturedPacket RequestPacket(string name, System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "REQUEST", 0x49, name, p);
+    static CapturedPacket ResponsePacket(string name, System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "RESPONSE", 0x49, name, p);
     static IslandTimer? Island1Obj(long id, ref IslandChecks a) => a.feed.PlotsFor("isl1-check-guid").FirstOrDefault(t => t.ObjectId == id);
 
     /// <summary>

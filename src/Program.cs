@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
-using VeldeRo.App.Models;
 using VeldeRo.App.Services;
 using VeldeRo.App.ViewModels;
 using VeldeRo.App.Views;
