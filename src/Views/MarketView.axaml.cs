@@ -5,7 +5,7 @@ namespace VeldeRo.App.Views;
 public partial class MarketView : UserControl
 {
     /// <summary>
-    /// Loads the markup; its bindings expect a MainWindowModel DataContext.
+    /// Loads the markup; its bindings expect a MarketViewModel DataContext.
     /// </summary>
     public MarketView() => InitializeComponent();
 }
