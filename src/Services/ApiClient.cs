@@ -75,7 +75,7 @@ public sealed class ApiClient
     // Maps a locally captured encounter + detected zone onto the server wire shape.
     public static FightSharePayload BuildFightSharePayload(SavedFight f) => new(
         Label: f.Label,
-        EnteredAt: new DateTimeOffset(f.StartedUtc.ToUniversalTime()),
+        StartedUtc: new DateTimeOffset(f.StartedUtc.ToUniversalTime()),
         DurationSec: Math.Max(1, (int)Math.Round(f.DurationSec)),
         Zone: f.Zone.Length > 0 ? f.Zone : null,
         Rows: f.Entities.Take(50)
@@ -98,8 +98,8 @@ public sealed class ApiClient
     // Maps a locally captured encounter onto the raid-slice wire shape, under
     // the user's chosen group token. Mirrors BuildFightSharePayload.
     public static RaidSlicePayload BuildRaidSlicePayload(SavedFight f, string groupToken) => new(
-        Token: groupToken,
-        EnteredAt: new DateTimeOffset(f.StartedUtc.ToUniversalTime()),
+        GroupToken: groupToken,
+        StartedUtc: new DateTimeOffset(f.StartedUtc.ToUniversalTime()),
         DurationSec: Math.Max(1, (int)Math.Round(f.DurationSec)),
         Zone: f.Zone.Length > 0 ? f.Zone : null,
         Rows: f.Entities.Take(50)

@@ -6,8 +6,8 @@ public sealed class PlayerSighting
     /// <summary>
     /// Unlike Name and LastZone, Guild and Alliance start as null.
     /// </summary>
-    public string Guild { get; set; }
-    public string Alliance { get; set; }
+    public string? Guild { get; set; }
+    public string? Alliance { get; set; }
     public string LastZone { get; set; } = "";
     public DateTime FirstSeenUtc { get; set; }
     public DateTime LastSeenUtc { get; set; }

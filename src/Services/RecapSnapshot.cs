@@ -5,7 +5,7 @@ namespace VeldeRo.App.Services;
 /// </summary>
 public sealed record RecapSnapshot(
     RecapState State,
-    string ActiveActivityName,
+    string? ActiveActivityName,
     double SessionActiveSeconds,
     DateTime? StartedUtc,
     DateTime? StoppedUtc,

@@ -25,8 +25,11 @@ public sealed class DpapiSecretStore : ISecretStore
     /// <summary>
     /// CurrentUser scope means the bytes only decrypt under the same Windows user that saved them.
     /// </summary>
-    public byte[] Load(string path) =>
-        ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser);
+    public byte[]? Load(string path)
+    {
+        try { return ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser); }
+        catch { return null; }
+    }
 
     public void Save(string path, byte[] plaintext) =>
         File.WriteAllBytes(path, ProtectedData.Protect(plaintext, null, DataProtectionScope.CurrentUser));
@@ -37,7 +40,11 @@ public sealed class DpapiSecretStore : ISecretStore
 /// </summary>
 public sealed class FileSecretStore : ISecretStore
 {
-    public byte[] Load(string path) => File.ReadAllBytes(path);
+    public byte[]? Load(string path)
+    {
+        try { return File.ReadAllBytes(path); }
+        catch { return null; }
+    }
 
     public void Save(string path, byte[] plaintext)
     {

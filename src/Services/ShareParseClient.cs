@@ -26,7 +26,7 @@ public sealed record FightSharePayload(
     string Label,
     DateTimeOffset StartedUtc,
     int DurationSec,
-    string Zone,
+    string? Zone,
     IReadOnlyList<FightShareRowDto> Rows);
 
 public sealed record FightShareResult(bool Ok, string Token, string Url);
@@ -36,7 +36,7 @@ public sealed record RaidSlicePayload(
     string GroupToken,
     DateTimeOffset StartedUtc,
     int DurationSec,
-    string Zone,
+    string? Zone,
     IReadOnlyList<FightShareRowDto> Rows);
 
 public sealed record RaidGroupDto(

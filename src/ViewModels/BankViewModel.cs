@@ -50,6 +50,7 @@ public partial class BankViewModel : ObservableObject
     [ObservableProperty] private string _search = "";
     [ObservableProperty] private string _itemsCapturedAt = "";
     [ObservableProperty] private string _resultSummary = "";
+    [ObservableProperty] private string _pushStatus = "nothing pushed yet";
 
     // The active vault tab filter. Changing it, searching, or new
     // captures all rebuild Results from here — one recalculation path.
@@ -75,6 +76,20 @@ public partial class BankViewModel : ObservableObject
         // the view from whatever the feed already holds.
         _feed.Changed += Rebuild;
         Rebuild();
+    }
+
+    /// <summary>
+    /// One push of the latest snapshot to /bank/sync (the caller gates it on FeedBank); the
+    /// result shows in PushStatus.
+    /// </summary>
+    public async Task<bool> PushAsync(ApiClient api, bool optIn)
+    {
+        if (_feed.BuildPush(optIn) is not { } payload) return true;
+        var r = await api.SyncBankAsync(payload);
+        if (!r.Ok) { PushStatus = $"push failed at {DateTime.Now:HH:mm:ss} - {r.Error}"; return false; }
+        _feed.MarkPushed(payload);
+        PushStatus = $"pushed {payload.Locations.Count} locations ({payload.TotalSilver:N0} silver) at {DateTime.Now:HH:mm:ss}";
+        return true;
     }
 
     private void Rebuild()

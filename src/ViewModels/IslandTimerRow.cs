@@ -22,7 +22,7 @@ public sealed partial class IslandTimerRow : ObservableObject
             IslandTimerKind.Crop => "Crop",
             IslandTimerKind.Pasture => "Pasture",
             IslandTimerKind.Laborer => "Laborer",
-            IslandTimerKind.FarmBuilding => "Building",
+            IslandTimerKind.FarmBuilding or IslandTimerKind.Building => "Building",
             IslandTimerKind.Journal => "Journal",
             _ => "?",
         };

@@ -101,4 +101,15 @@ public sealed class KeyRowVm : ObservableObject
     public string StatusText { get; }
     public bool CanRevoke { get; }
     public IRelayCommand RevokeCommand { get; }
+
+    public KeyRowVm(IslandsViewModel p, AppUploadKey k)
+    {
+        Id = k.Id;
+        Label = k.Label;
+        Created = k.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
+        LastUsed = k.LastUsedAt?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? "never";
+        StatusText = k.RevokedAt is null ? "active" : "revoked";
+        CanRevoke = k.RevokedAt is null;
+        RevokeCommand = new RelayCommand(() => p.RevokeKey(Id), () => CanRevoke);
+    }
 }

@@ -16,3 +16,6 @@ public sealed record MarketLocationDisplay(
 /// and time.</summary>
 public sealed record MarketTradeDisplay(
     string Item, string Side, string Qty, string UnitPrice, string State, string Time);
+
+/// <summary>Diagnostic row for one packet name the market feed listens to.</summary>
+public sealed record MarketCandidateRow(string Name, string Code, string Hits, string LastSeen);

@@ -89,6 +89,21 @@ public partial class MarketViewModel : ObservableObject
     }
 
     /// <summary>
+    /// One push of the feed's pending rows to /market/sync. On success the rows are marked pushed
+    /// and the result goes to this screen and the dashboard; a failure shows in PushStatus.
+    /// </summary>
+    public async Task<bool> PushAsync(ApiClient api, string region, DashboardViewModel? dash)
+    {
+        if (_feed.BuildPush(region) is not { } payload) return true;
+        var r = await api.SyncMarketAsync(payload);
+        if (!r.Ok) { PushStatus = $"push failed at {DateTime.Now:HH:mm:ss} - {r.Error}"; return false; }
+        _feed.MarkPushed();
+        NotePush(payload.Prices.Count, payload.Orders.Count, DateTime.Now, r.Value);
+        dash?.SetMarketPush(payload.Prices.Count + payload.Orders.Count, DateTime.Now);
+        return true;
+    }
+
+    /// <summary>
     /// A missing or non-numeric field counts as 0. GetInt32 throws on a number with a fraction or
     /// one outside int range.
     /// </summary>

@@ -45,6 +45,7 @@ public sealed partial class MeterRowVm : ObservableObject
     [ObservableProperty] private string _hps = "0";
     [ObservableProperty] private string _taken = "0";
     [ObservableProperty] private bool _isSelf;
+    [ObservableProperty] private bool _isExpanded;
 }
 
 public sealed partial class RecentFightRowVm : ObservableObject

@@ -4,7 +4,7 @@ public partial class CaptureLogView : global::Avalonia.Controls.UserControl
 {
     public CaptureLogView()
     {
-        // Builds the AXAML controls; compiled bindings expect a CaptureViewModel DataContext.
+        // Builds the AXAML controls; compiled bindings expect a CaptureLogViewModel DataContext.
         InitializeComponent();
     }
 }

@@ -15,15 +15,10 @@ namespace VeldeRo.App.Views;
 /// </summary>
 public partial class CombatView : UserControl
 {
-    public CombatView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Zeile je Kämpfer: Rang, Name, Zahlenspalten, Anteilsbalken und aufklappbare Spell-Liste.
     /// </summary>
-    private static Control BuildCombatantRow()
+    private static Control BuildMeterRowItem()
     {
         // Column 4 is 118 wide to match the fixed Width of the share bar. The name cell takes all
         // remaining width, so long names are cut with an ellipsis rather than pushing the figures
@@ -52,9 +47,9 @@ public partial class CombatView : UserControl
         nameCell.Children.Add(name);
         columns.Children.Add(nameCell);
 
-        columns.Children.Add(NumberCell(1, "DamageText", 12.5, false));
-        columns.Children.Add(NumberCell(2, "DpsText", 12.5, true));
-        columns.Children.Add(NumberCell(3, "ShareText", 11.5, true));
+        columns.Children.Add(NumberCell(1, "Damage", 12.5, false));
+        columns.Children.Add(NumberCell(2, "Dps", 12.5, true));
+        columns.Children.Add(NumberCell(3, "SharePct", 11.5, true));
 
         var fill = new Border
         {
@@ -85,9 +80,9 @@ public partial class CombatView : UserControl
         Grid.SetColumn(bar, 4);
         columns.Children.Add(bar);
 
-        columns.Children.Add(NumberCell(5, "HealText", 12.5, false));
-        columns.Children.Add(NumberCell(6, "HpsText", 12.5, true));
-        columns.Children.Add(NumberCell(7, "TakenText", 12.5, true));
+        columns.Children.Add(NumberCell(5, "Heal", 12.5, false));
+        columns.Children.Add(NumberCell(6, "Hps", 12.5, true));
+        columns.Children.Add(NumberCell(7, "Taken", 12.5, true));
 
         var spells = new ItemsControl
         {
@@ -109,7 +104,29 @@ public partial class CombatView : UserControl
             Child = content
         };
         SetResource(row, Border.BorderBrushProperty, "Line");
+        // A click on the row opens or closes its spell list.
+        row.PointerPressed += (_, _) => { if (row.DataContext is MeterRowVm vm && vm.HasSpells) vm.IsExpanded = !vm.IsExpanded; };
         return row;
+    }
+
+    /// <summary>One spell under an actor: icon · name · value · ticks · % of the actor; heals take the "good" colour.</summary>
+    private static Control BuildSpellRow()
+    {
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("20,*,74,44,58") };
+        var icon = new Image { Width = 16, Height = 16, VerticalAlignment = VerticalAlignment.Center };
+        icon.Bind(Image.SourceProperty, new Binding("Icon"));
+        grid.Children.Add(icon);
+        var name = new TextBlock { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        name.Classes.Add("dim");
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        Grid.SetColumn(name, 1);
+        grid.Children.Add(name);
+        var value = NumberCell(2, "Value", 11.5, false);
+        value.BindClass("good", new Binding("IsHeal"), null);
+        grid.Children.Add(value);
+        grid.Children.Add(NumberCell(3, "Ticks", 11.5, true));
+        grid.Children.Add(NumberCell(4, "Pct", 11.5, true));
+        return grid;
     }
 
     private static TextBlock NumberCell(int column, string path, double fontSize, bool dim)

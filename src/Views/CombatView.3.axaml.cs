@@ -11,14 +11,9 @@ public partial class CombatView : UserControl
 {
     // One row of the recorded-fights list: time, duration, total, title, an editable name and a save button.
     internal static readonly IDataTemplate SavedFightRowTemplate =
-        new FuncDataTemplate<object>((_, _) => BuildSavedFightRow());
+        new FuncDataTemplate<object>((_, _) => BuildRecentFightRowItem());
 
-    public CombatView()
-    {
-        InitializeComponent();
-    }
-
-    private static Control BuildSavedFightRow()
+    private static Control BuildRecentFightRowItem()
     {
         var border = new Border
         {
@@ -38,14 +33,14 @@ public partial class CombatView : UserControl
         time.Classes.Add("mono");
         time.Classes.Add("dim");
         Grid.SetColumn(time, 0);
-        time.Bind(TextBlock.TextProperty, new Binding("TimeText"));
+        time.Bind(TextBlock.TextProperty, new Binding("Started"));
         grid.Children.Add(time);
 
         var duration = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
         duration.Classes.Add("mono");
         duration.Classes.Add("dim");
         Grid.SetColumn(duration, 1);
-        duration.Bind(TextBlock.TextProperty, new Binding("DurationText"));
+        duration.Bind(TextBlock.TextProperty, new Binding("Duration"));
         grid.Children.Add(duration);
 
         var total = new TextBlock
@@ -56,7 +51,7 @@ public partial class CombatView : UserControl
         };
         total.Classes.Add("mono");
         Grid.SetColumn(total, 2);
-        total.Bind(TextBlock.TextProperty, new Binding("TotalText"));
+        total.Bind(TextBlock.TextProperty, new Binding("TotalDamage"));
         grid.Children.Add(total);
 
         var title = new TextBlock
@@ -68,7 +63,7 @@ public partial class CombatView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         Grid.SetColumn(title, 3);
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("TopContributor"));
         grid.Children.Add(title);
 
         var nameBox = new TextBox
@@ -78,7 +73,7 @@ public partial class CombatView : UserControl
         };
         Grid.SetColumn(nameBox, 4);
         // The TextBox binds two-way by default, so typing writes to EditName.
-        nameBox.Bind(TextBox.TextProperty, new Binding("EditName"));
+        nameBox.Bind(TextBox.TextProperty, new Binding("Label"));
         grid.Children.Add(nameBox);
 
         var save = new Button

@@ -8,7 +8,7 @@ namespace VeldeRo.App.Views
 {
     public partial class CombatView : UserControl
     {
-        private static Control BuildCombatRow()
+        private static Control BuildSavedFightRowItem()
         {
             var border = new Border
             {
@@ -43,7 +43,7 @@ namespace VeldeRo.App.Views
             duration.Classes.Add("mono");
             duration.Classes.Add("dim");
             Grid.SetColumn(duration, 1);
-            duration.Bind(TextBlock.TextProperty, new Binding("DurationText"));
+            duration.Bind(TextBlock.TextProperty, new Binding("Date"));
             grid.Children.Add(duration);
 
             var damage = new TextBlock
@@ -54,7 +54,7 @@ namespace VeldeRo.App.Views
             damage.Classes.Add("mono");
             damage.Classes.Add("dim");
             Grid.SetColumn(damage, 2);
-            damage.Bind(TextBlock.TextProperty, new Binding("DamageText"));
+            damage.Bind(TextBlock.TextProperty, new Binding("Duration"));
             grid.Children.Add(damage);
 
             var summary = new TextBlock
@@ -65,7 +65,7 @@ namespace VeldeRo.App.Views
             };
             summary.Classes.Add("dim");
             Grid.SetColumn(summary, 3);
-            summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+            summary.Bind(TextBlock.TextProperty, new Binding("Zone"));
             grid.Children.Add(summary);
 
             var share = new Button

@@ -7,7 +7,7 @@ namespace VeldeRo.App.Views
 {
     public partial class CombatView : UserControl
     {
-        private static Control BuildCombatantRow()
+        private static Control BuildDiffRowItem()
         {
             // Only the bottom edge is drawn, giving the divider.
             var row = new Border
@@ -35,14 +35,15 @@ namespace VeldeRo.App.Views
             Grid.SetColumn(name, 0);
             // Paths resolve against the row's inherited DataContext.
             name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            name.BindClass("accent2", new Binding("IsTotal"), null);
             grid.Children.Add(name);
 
-            AddValueCell(grid, 1, "Damage", false);
-            AddValueCell(grid, 2, "DamageShare", true);
-            AddValueCell(grid, 3, "Healing", false);
-            AddValueCell(grid, 4, "HealingShare", true);
-            AddValueCell(grid, 5, "DamageTaken", false);
-            AddValueCell(grid, 6, "DamageTakenShare", true);
+            AddValueCell(grid, 1, "DamageA", false);
+            AddValueCell(grid, 2, "DpsA", true);
+            AddValueCell(grid, 3, "DamageB", false);
+            AddValueCell(grid, 4, "DpsB", true);
+            AddValueCell(grid, 5, "DeltaDamage", false);
+            AddValueCell(grid, 6, "DeltaDps", true);
 
             row.Child = grid;
             return row;

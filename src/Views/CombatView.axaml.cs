@@ -7,7 +7,7 @@ public partial class CombatView : UserControl
 {
     public CombatView()
     {
-        InitializeComponent();
+        BuildLayout();
     }
 
     private void OnSavedSelectionChanged(object? sender, SelectionChangedEventArgs e)

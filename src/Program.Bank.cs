@@ -1,0 +1,87 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using VeldeRo.App.Services;
+using VeldeRo.App.ViewModels;
+
+namespace VeldeRo.App;
+
+partial class Program
+{
+    // Hidden maintenance mode: the AssetOverview decode, the wallet event, the Bank screen's
+    // grouping and the /bank/sync body, over a feed that never touches the user's files.
+    private static int BankCheck()
+    {
+        // The screen formats with N0; the expected texts below use invariant separators.
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        var b = new Bank { pass = true, capturedAt = new DateTimeOffset(2026, 8, 1, 18, 30, 0, TimeSpan.Zero) };
+        var feed = new AssetOverviewFeed(persist: false);
+        feed.OnPacketBatch([Ev(Payload(ref b))]);
+
+        // --- decode ---
+        var snap = feed.Latest;
+        Check("AssetOverview -> 3 rows", snap is not null && snap.Rows.Count == 3, $"rows={snap?.Rows.Count}", ref b);
+        if (snap is null || snap.Rows.Count != 3) { Console.WriteLine("bank-check: FAILED"); return 1; }
+        var r0 = snap.Rows[0]; var r1 = snap.Rows[1]; var r2 = snap.Rows[2];
+        Check("vault row: id, type, items, value /10^4",
+            r0.LocationId == "3007" && r0.LocationType == 1 && r0.ItemCount == 1234 && r0.EstimatedValueSilver == 456_789 && r0.Tab == "",
+            $"got {r0}", ref b);
+        Check("island row keeps owner and tab",
+            r1.LocationId == "3003" && r1.LocationType == 3 && r1.EstimatedValueSilver == 12_000 && r1.OwnerName == "Alt Char" && r1.Tab == "3003",
+            $"got {r1}", ref b);
+        Check("blackbank row keeps its tab", r2.LocationType == 4 && r2.EstimatedValueSilver == 500 && r2.Tab == "BLACKBANK-3005", $"got {r2}", ref b);
+        Check("total silver 469,289", snap.TotalSilver == 469_289, $"total={snap.TotalSilver}", ref b);
+        Check("captured at key 0 UTC ticks", snap.CapturedAtUtc == b.capturedAt.UtcDateTime && snap.CapturedAtUtc.Kind == DateTimeKind.Utc,
+            $"got {snap.CapturedAtUtc:o}", ref b);
+
+        // --- Bank screen grouping ---
+        b.realVm = new BankViewModel(feed);
+        var cityName = ClusterNameMap.Shared.TryResolve("3007", out var n) ? n : "3007";
+        var city = Loc(cityName, ref b);
+        Check("vault grouped under its location", city is not null && city.Summary == "1 row · 456,789 silver"
+            && city.Rows.Single() == new BankGroupRow("Vault", "-", "1,234", "456,789"),
+            $"groups={string.Join(", ", b.realVm.Locations.Select(g => g.Location))}", ref b);
+        var islands = Loc("Islands", ref b);
+        Check("island row under Islands with its owner", islands is not null && islands.CrestUri is null
+            && islands.Rows.Single() == new BankGroupRow("Island", "Alt Char", "56", "12,000"), $"got {islands?.Rows.FirstOrDefault()}", ref b);
+        var hideouts = Loc("Hideouts", ref b);
+        var seed = ClusterNameMap.Shared.TryResolve("3005", out var s5) ? s5 : "3005";
+        Check("blackbank tab under Hideouts, detail names the bank", hideouts is not null
+            && hideouts.Rows.Single() == new BankGroupRow("Blackbank", seed, "7", "500")
+            && hideouts.CrestUri == "avares://VeldeRo.App/Assets/city-crest/black-market.png", $"got {hideouts?.Rows.FirstOrDefault()}", ref b);
+        Check("bank total without liquid", b.realVm.BankTotal == "469,289 silver" && !b.realVm.HasBreakdown, b.realVm.BankTotal, ref b);
+
+        // --- wallet (Lab: an EVENT) ---
+        feed.OnPacketBatch([Lab("UpdateMoney", new() { [1] = 1234L * 10_000 })]);
+        Check("UpdateMoney event -> liquid silver /10^4", feed.Liquid?.Silver == 1234, $"liquid={feed.Liquid?.Silver}", ref b);
+        Check("screen total = banks + liquid", b.realVm.BankTotal == "470,523 silver"
+            && b.realVm.BankBreakdown == "469,289 in banks + 1,234 liquid", $"{b.realVm.BankTotal} / {b.realVm.BankBreakdown}", ref b);
+        Check("AssetOverview sent as an EVENT is left alone", Left(feed, Lab("AssetOverview", Payload(ref b))), "", ref b);
+
+        // --- other responses (Other: a RESPONSE with another name) ---
+        Check("other response names are left alone", Left(feed, Other("AuctionGetOffers", Payload(ref b))), "", ref b);
+
+        // --- /bank/sync body ---
+        var push = feed.BuildPush(optIn: false);
+        var json = push is null ? "" : System.Text.Json.JsonSerializer.Serialize(push, ApiClient.Json);
+        Check("push splits banks and islands, liquid apart", push is not null && push.TotalSilver == 469_289 && push.BanksSilver == 457_289
+            && push.IslandsSilver == 12_000 && push.LiquidSilver == 1234 && !push.OptIn && push.Locations.Count == 3,
+            $"got {push}", ref b);
+        Check("json camelCase, empty owner omitted", json.Contains("\"banksSilver\":457289") && json.Contains("\"ownerName\":\"Alt Char\"")
+            && json.Contains("\"locationId\":\"3007\"") && !json.Contains("\"ownerName\":\"\"") && !json.Contains("\"ownerName\":null"), json, ref b);
+        var wasUnpushed = feed.HasUnpushed;
+        if (push is not null) feed.MarkPushed(push);
+        Check("unpushed until marked", wasUnpushed && !feed.HasUnpushed, "", ref b);
+
+        Console.WriteLine(b.pass ? "bank-check: ALL PASS" : "bank-check: FAILED");
+        return b.pass ? 0 : 1;
+    }
+
+    // True when the packet changes neither the bank snapshot nor the wallet.
+    private static bool Left(AssetOverviewFeed feed, CapturedPacket p)
+    {
+        var (latest, liquid) = (feed.Latest, feed.Liquid);
+        feed.OnPacketBatch([p]);
+        return ReferenceEquals(latest, feed.Latest) && ReferenceEquals(liquid, feed.Liquid);
+    }
+}

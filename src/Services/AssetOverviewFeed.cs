@@ -1,0 +1,123 @@
+using System.Text.Json;
+using VeldeRo.PhotonWire;
+
+namespace VeldeRo.App.Services;
+
+/// <summary>One item stack seen in a bank container. UniqueName "#&lt;index&gt;" = item index not resolved.</summary>
+public sealed record BankItemStack(string UniqueName, string ResolvedName, long? Quantity, string? TabName, string? OwnerName);
+
+/// <summary>One vault tab of an items capture.</summary>
+public sealed record BankItemTab(string DisplayName, long ItemCount);
+
+/// <summary>The items of the bank last opened: its tabs and every stack in them.</summary>
+public sealed record BankItemsSnapshot(DateTime CapturedAtUtc, string LocationName, IReadOnlyList<BankItemTab> Tabs, IReadOnlyList<BankItemStack> Stacks);
+
+/// <summary>
+/// Bank feed. An <c>AssetOverview</c> response (key 0 capture time in UTC ticks; keys 2-8 parallel
+/// arrays: 2 location id, 3 location type, 4 item count, 5 value ×10⁴, 6 owner, 7 location name,
+/// 8 tab) becomes <see cref="Latest"/>; an <c>UpdateMoney</c> event (key 1 = silver ×10⁴) becomes
+/// <see cref="Liquid"/>. With persist on, both are loaded from and written to bank.json,
+/// bank-items.json and wallet.json.
+/// </summary>
+public sealed class AssetOverviewFeed
+{
+    private const long Wire = 10_000;
+    private readonly bool _persist;
+    private DateTime? _pushedAtUtc;
+
+    public AssetOverviewFeed(bool persist = true)
+    {
+        _persist = persist;
+        if (!persist) return;
+        Latest = Read<BankSnapshot>(AppPaths.Bank);
+        LatestItems = Read<BankItemsSnapshot>(AppPaths.BankItems);
+        Liquid = Read<WalletSilver>(AppPaths.Wallet);
+        _pushedAtUtc = Latest?.CapturedAtUtc; // a stored snapshot was pushed (or offered) already
+    }
+
+    public bool Enabled { get; set; } = true;
+    public BankSnapshot? Latest { get; private set; }
+    public BankItemsSnapshot? LatestItems { get; private set; }
+    public WalletSilver? Liquid { get; private set; }
+    public int UnparsedCount { get; private set; }
+    public event Action? Changed;
+
+    /// <summary>True while <see cref="Latest"/> holds a capture that has not been pushed.</summary>
+    public bool HasUnpushed => Latest is not null && Latest.CapturedAtUtc != _pushedAtUtc;
+
+    public void OnPacketBatch(IReadOnlyList<CapturedPacket> batch)
+    {
+        if (!Enabled) return;
+        var changed = false;
+        foreach (var p in batch)
+        {
+            if (p.Kind == "RESPONSE" && p.Name == "AssetOverview")
+            {
+                if (Decode(p.Parameters) is { } snap) { Latest = snap; Save(AppPaths.Bank, snap); changed = true; }
+                else UnparsedCount++;
+            }
+            else if (p.Kind == "EVENT" && p.Name == "UpdateMoney" && p.Parameters.GetValueOrDefault(1).ObjectToLong() is { } raw && raw >= 0)
+            {
+                if (Liquid is not null && Liquid.CapturedAtUtc > p.Utc) continue;
+                Liquid = new WalletSilver(raw / Wire, p.Utc);
+                Save(AppPaths.Wallet, Liquid);
+                changed = true;
+            }
+        }
+        if (changed) Changed?.Invoke();
+    }
+
+    /// <summary>Null when key 0 or a required array (2-5) is missing; rows stop at the shortest required array.</summary>
+    internal static BankSnapshot? Decode(Dictionary<byte, object> p)
+    {
+        if (p.GetValueOrDefault(0).ObjectToLong() is not { } ticks || ticks < 0 || ticks > DateTime.MaxValue.Ticks) return null;
+        if (p.GetValueOrDefault(2) is not Array ids || p.GetValueOrDefault(3) is not Array types
+            || p.GetValueOrDefault(4) is not Array counts || p.GetValueOrDefault(5) is not Array values) return null;
+        var owners = p.GetValueOrDefault(6) as string[] ?? [];
+        var names = p.GetValueOrDefault(7) as string[] ?? [];
+        var tabs = p.GetValueOrDefault(8) as string[] ?? [];
+        var n = new[] { ids.Length, types.Length, counts.Length, values.Length }.Min();
+        var rows = new List<BankLocationRow>(n);
+        for (var i = 0; i < n; i++)
+        {
+            var id = ids.GetValue(i) is string s ? s : ids.GetValue(i).ObjectToLong()?.ToString() ?? "";
+            var name = i < names.Length && names[i] is { Length: > 0 } nm ? nm
+                : ClusterNameMap.Shared.TryResolve(id, out var resolved) ? resolved : id;
+            rows.Add(new BankLocationRow(id, name, (int)(types.GetValue(i).ObjectToLong() ?? 0),
+                counts.GetValue(i).ObjectToLong() ?? 0, (values.GetValue(i).ObjectToLong() ?? 0) / Wire,
+                i < owners.Length ? owners[i] ?? "" : "", i < tabs.Length ? tabs[i] ?? "" : ""));
+        }
+        return new BankSnapshot(new DateTime(ticks, DateTimeKind.Utc), rows.Sum(r => r.EstimatedValueSilver), rows);
+    }
+
+    /// <summary>The /bank/sync body for <see cref="Latest"/>; null when there is none.</summary>
+    public BankSyncPayload? BuildPush(bool optIn)
+    {
+        if (Latest is not { } s) return null;
+        var islands = s.Rows.Where(r => r.LocationType == 3).Sum(r => r.EstimatedValueSilver);
+        return new BankSyncPayload(new DateTimeOffset(s.CapturedAtUtc, TimeSpan.Zero), s.TotalSilver, s.TotalSilver - islands, islands,
+            Liquid?.Silver, optIn,
+            s.Rows.Select(r => new BankLocationDto(r.LocationId, r.LocationName, r.LocationType, r.ItemCount,
+                r.EstimatedValueSilver, r.OwnerName.Length > 0 ? r.OwnerName : null, r.Tab)).ToList());
+    }
+
+    /// <summary>Marks the snapshot a push was built from as sent.</summary>
+    public void MarkPushed(BankSyncPayload pushed) => _pushedAtUtc = pushed.CapturedAt.UtcDateTime;
+
+    private static T? Read<T>(string path) where T : class
+    {
+        try { return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : null; }
+        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException or NotSupportedException) { return null; }
+    }
+
+    private void Save<T>(string path, T value)
+    {
+        if (!_persist) return;
+        try
+        {
+            Directory.CreateDirectory(AppPaths.BaseDir);
+            File.WriteAllText(path, JsonSerializer.Serialize(value));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+    }
+}
