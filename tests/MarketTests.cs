@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using VeldeRo.App.Services;
+using VeldeRo.App.ViewModels;
 using Xunit;
 
 namespace VeldeRo.App.Tests;
@@ -124,5 +127,41 @@ public class MarketTests
         f.OnPacketBatch([P("Join", new() { [2] = "Ada" })]);
         Assert.True(f.HasUnpushed);
         Assert.Equal(new Dictionary<string, int> { ["COMBAT_AXES"] = 40 }, f.MappedLevels());
+    }
+
+    [Fact]
+    public async Task FailedPushKeepsRowsPendingAndSuccessMarksThemPushed()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        var statuses = new Queue<int>([500, 200]);
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var c = await http.GetContextAsync();
+                c.Response.StatusCode = statuses.Dequeue();
+                var body = System.Text.Encoding.UTF8.GetBytes(c.Response.StatusCode == 200
+                    ? "{\"city\":\"3005\",\"pricesApplied\":1,\"pricesDropped\":0,\"ordersUpserted\":0}" : "{\"error\":\"down\"}");
+                c.Response.ContentType = "application/json";
+                await c.Response.OutputStream.WriteAsync(body);
+                c.Response.Close();
+            }
+        });
+        var f = new MarketFeed(captureTrades: true) { CurrentLocationId = "3005" };
+        f.OnPacketBatch([P("AuctionGetOffers", new() { [0] = new[] { Offer(1, "T4_BAG", 50_000) } })]);
+        var vm = new MarketViewModel(f);
+        var api = new ApiClient { BaseUrl = $"http://127.0.0.1:{port}", DeviceKey = "k" };
+
+        Assert.False(await vm.PushAsync(api, "europe", null));
+        Assert.True(f.HasPending);
+        Assert.StartsWith("push failed", vm.PushStatus);
+        Assert.True(await vm.PushAsync(api, "europe", null));
+        Assert.False(f.HasPending);
+        Assert.Equal("pushed 1 price rows + 0 orders at", vm.PushStatus[..33]);
+        Assert.Contains("3005: 1 applied, 0 dropped, 0 orders upserted", vm.PushStatus);
     }
 }
