@@ -7,8 +7,8 @@ public sealed record EventDetection(string Id, string Label, string State, DateT
 
 /// <summary>
 /// Local-only detector for world-event and season signals: any packet whose name carries
-/// "WorldEvent" or "Season" is a candidate; key 0 (when numeric) tells instances apart and a
-/// string at key 1 is shown as its state.
+/// "WorldEvent" or "Season" is a candidate; key 0 (when numeric, else the code) is its id and a
+/// string at key 1 its state.
 /// </summary>
 public sealed class EventsFeed
 {
@@ -33,9 +33,10 @@ public sealed class EventsFeed
             if (!Markers.Any(m => p.Name.Contains(m, StringComparison.Ordinal))) continue;
             var h = _hits.GetValueOrDefault(p.Name);
             _hits[p.Name] = (p.Code, h.Hits + 1, p.Utc);
-            var id = p.Parameters.GetValueOrDefault(0).ObjectToLong() is { } n ? $"{p.Name}#{n}" : p.Name;
+            var id = p.Parameters.GetValueOrDefault(0).ObjectToLong()?.ToString() ?? p.Code.ToString();
             var state = p.Parameters.GetValueOrDefault(1) as string ?? "";
-            _detections[id] = _detections.TryGetValue(id, out var d)
+            var key = p.Name + "#" + id;
+            _detections[key] = _detections.TryGetValue(key, out var d)
                 ? d with { State = state.Length > 0 ? state : d.State, LastSeenUtc = p.Utc, Count = d.Count + 1 }
                 : new EventDetection(id, p.Name, state, p.Utc, p.Utc, 1);
             changed = true;
