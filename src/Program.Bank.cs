@@ -66,9 +66,10 @@ partial class Program
         var json = push is null ? "" : System.Text.Json.JsonSerializer.Serialize(push, ApiClient.Json);
         Check("push splits banks and islands, liquid apart", push is not null && push.TotalSilver == 469_289 && push.BanksSilver == 457_289
             && push.IslandsSilver == 12_000 && push.LiquidSilver == 1234 && !push.OptIn && push.Locations.Count == 3,
-            $"got {push}", ref b);
+            $"banks={push?.BanksSilver} islands={push?.IslandsSilver} liquid={push?.LiquidSilver}", ref b);
         Check("json camelCase, empty owner omitted", json.Contains("\"banksSilver\":457289") && json.Contains("\"ownerName\":\"Alt Char\"")
-            && json.Contains("\"locationId\":\"3007\"") && !json.Contains("\"ownerName\":\"\"") && !json.Contains("\"ownerName\":null"), json, ref b);
+            && json.Contains("\"locationId\":\"3007\"") && !json.Contains("\"ownerName\":\"\"") && !json.Contains("\"ownerName\":null"), "", ref b);
+        Console.WriteLine("bank-check: payload example -> " + json);
         var wasUnpushed = feed.HasUnpushed;
         if (push is not null) feed.MarkPushed(push);
         Check("unpushed until marked", wasUnpushed && !feed.HasUnpushed, "", ref b);
