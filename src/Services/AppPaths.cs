@@ -13,7 +13,7 @@ public static class AppPaths
     /// folder is not created here.
     /// </summary>
     public static string BaseDir { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VeldeRo");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "VeldeRo");
 
     public static string Settings => Path.Combine(BaseDir, "settings.json");
     public static string DeviceKey => Path.Combine(BaseDir, "device.key");
