@@ -15,9 +15,9 @@ partial class Program
     private static async Task<int> OverlayCheck()
     {
         bool pass = true;
-        void Check(string label, bool ok, string detail = "")
+        void Check(string label, bool ok, string? detail = "")
         {
-            Console.WriteLine($"overlay-check: {label} {(ok ? "PASS" : "FAIL" + (detail.Length > 0 ? " - " + detail : ""))}");
+            Console.WriteLine($"overlay-check: {label} {(ok ? "PASS" : "FAIL" + (detail is { Length: > 0 } ? " - " + detail : ""))}");
             pass &= ok;
         }
         var t0 = new DateTime(2026, 1, 1, 10, 0, 0, DateTimeKind.Utc);

@@ -305,13 +305,13 @@ public sealed class OverlayServer
                 HandleSse(ctx);
                 break;
             case "/sse/dashboard":
-                HandleStream(ctx, _dashboardClients, _lastDashJson);
+                HandleStream(ctx, _dashboardClients, () => _lastDashJson);
                 break;
             case "/sse/meter":
-                HandleStream(ctx, _meterClients, _lastMeterJson);
+                HandleStream(ctx, _meterClients, () => _lastMeterJson);
                 break;
             case "/sse/maphide":
-                HandleStream(ctx, _maphideClients, _lastMaphideJson);
+                HandleStream(ctx, _maphideClients, () => _lastMaphideJson);
                 break;
             // Unknown paths are answered with 404 and closed at once. Only the SSE paths keep
             // their connection open.
@@ -347,30 +347,30 @@ public sealed class OverlayServer
         // The UTF-8 encoder is created without a BOM, because a BOM would corrupt the first
         // "data:" line. AutoFlush is off, so every write is followed by an explicit Flush.
         var writer = new StreamWriter(resp.OutputStream, new UTF8Encoding(false)) { AutoFlush = false };
-        try
-        {
-            // The new client gets a full snapshot before it is registered, so its first frame is
-            // never a partial update. If that first write fails, the writer is disposed and never
-            // added.
-            writer.Write(FormatData(BuildSnapshotJson()));
-            writer.Flush();
-        }
-        catch
-        {
-            try { writer.Dispose(); } catch { }
-            return;
-        }
-        // Registration happens under the same lock BroadcastTo uses, so the list is never changed
-        // while a broadcast walks it.
+        // The first frame and the registration happen under the lock BroadcastTo uses, so no push
+        // can fall between them and the list is never changed while a broadcast walks it.
         lock (_clientsLock)
         {
+            try
+            {
+                // The new client gets a full snapshot before it is registered, so its first frame
+                // is never a partial update. If that first write fails, the writer is disposed and
+                // never added.
+                writer.Write(FormatData(BuildSnapshotJson()));
+                writer.Flush();
+            }
+            catch
+            {
+                try { writer.Dispose(); } catch { }
+                return;
+            }
             _clients.Add(writer);
         }
         // The context is intentionally left open: the writer streams for the
         // life of the connection (Stop() or a failed write disposes it).
     }
 
-    private void HandleStream(HttpListenerContext ctx, List<StreamWriter> clients, string initialJson)
+    private void HandleStream(HttpListenerContext ctx, List<StreamWriter> clients, Func<string> initialJson)
     {
         var resp = ctx.Response;
         resp.StatusCode = 200;
@@ -379,21 +379,22 @@ public sealed class OverlayServer
         resp.KeepAlive = true;
         resp.SendChunked = true;
         var writer = new StreamWriter(resp.OutputStream, new UTF8Encoding(false)) { AutoFlush = false };
-        try
-        {
-            // initialJson is the cached string captured when the request was routed. If a push
-            // lands between that moment and registration, the newer frame still arrives
-            // afterwards.
-            writer.Write(FormatData(initialJson));
-            writer.Flush();
-        }
-        catch
-        {
-            try { writer.Dispose(); } catch { }
-            return;
-        }
         lock (_clientsLock)
+        {
+            try
+            {
+                // The cached JSON is read under the lock, so a push that lands after it still
+                // reaches this client.
+                writer.Write(FormatData(initialJson()));
+                writer.Flush();
+            }
+            catch
+            {
+                try { writer.Dispose(); } catch { }
+                return;
+            }
             clients.Add(writer);
+        }
     }
 
     private void BroadcastSnapshot() => Broadcast(FormatData(BuildSnapshotJson()));
