@@ -5,7 +5,7 @@ namespace VeldeRo.App.Services;
 /// <summary>
 /// Sends the tracked captured islands to the user's own ("self") island at /islands/{id}/sync,
 /// ten seconds after the last feed change, only while Enabled (FeedIslandTimers) and linked.
-/// The self island is the owned card with Relationship "self"; it is created when absent.
+/// POST /islands/self gives the own island's id, creating the island when absent.
 /// </summary>
 public sealed class IslandSync
 {
@@ -36,16 +36,10 @@ public sealed class IslandSync
         if (!Linked) return false;
         if (_selfId is null)
         {
-            var list = await _api.GetIslandsAsync(ct).ConfigureAwait(false);
-            if (!list.Ok) return Fail(list.Error);
-            _selfId = list.Value?.Owned.FirstOrDefault(c => c.Relationship == "self")?.Id;
-            if (_selfId is null)
-            {
-                var made = await _api.CreateSelfIslandAsync(Region, ct).ConfigureAwait(false);
-                if (!made.Ok) return Fail(made.Error);
-                _selfId = made.Value.ValueKind == JsonValueKind.Object && made.Value.TryGetProperty("id", out var id) ? id.GetString() : null;
-                if (_selfId is null) return Fail("server returned no island id");
-            }
+            var made = await _api.CreateSelfIslandAsync(Region, ct).ConfigureAwait(false);
+            if (!made.Ok) return Fail(made.Error);
+            _selfId = made.Value.ValueKind == JsonValueKind.Object && made.Value.TryGetProperty("id", out var id) ? id.GetString() : null;
+            if (_selfId is null) return Fail("server returned no island id");
         }
         var body = new IslandBulkSyncBody(Region, _feed.Islands.Where(s => s.Tracked).Select(s => new IslandSyncItem(
             s.InstanceGuid, s.DisplayName, s.Owner.Length > 0 ? s.Owner : null, s.Biome.Length > 0 ? s.Biome : null, s.IsGuild,

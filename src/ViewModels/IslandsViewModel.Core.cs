@@ -237,6 +237,8 @@ public sealed partial class IslandsViewModel : ObservableObject
         OnPropertyChanged(nameof(CanEditIslandSetup));
         OnPropertyChanged(nameof(HasDetail));
         // Rows copy the permissions once, so they are rebuilt with every detail.
+        SelectedPayment = null;
+        SelectedCycle = null;
         Payments.Clear(); Cycles.Clear(); Messages.Clear(); IslandSetup.Clear();
         if (value is null) return;
         foreach (var p in value.Payments ?? []) Payments.Add(new PaymentRowVm(this, p));
