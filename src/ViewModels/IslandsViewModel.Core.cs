@@ -27,6 +27,7 @@ public sealed partial class IslandsViewModel : ObservableObject
     readonly DispatcherTimer? _tick;
     IslandPrefs _prefs;
     string? _selectedGuid;
+    bool _rebuilding;
 
     // ---- captured half ----------------------------------------------------------
     public ObservableCollection<IslandSummaryRow> Islands { get; } = new();
@@ -133,6 +134,8 @@ public sealed partial class IslandsViewModel : ObservableObject
 
     partial void OnSelectedChanged(IslandSummaryRow? value)
     {
+        // A list bound to Selected drops it while the rows are rebuilt; the rebuild reselects.
+        if (_rebuilding) return;
         foreach (var r in Islands) r.IsSelected = r == value;
         // A rebuilt row of the same island keeps what the user is typing.
         if (value?.InstanceGuid != _selectedGuid)
@@ -159,16 +162,18 @@ public sealed partial class IslandsViewModel : ObservableObject
             IslandSortMode.Visited => list.OrderByDescending(s => s.LastVisitedUtc),
             _ => list.OrderBy(s => s.NextReadyUtc ?? DateTime.MaxValue),
         };
-        var keep = Selected?.InstanceGuid;
+        var keep = _selectedGuid;
+        _rebuilding = true;
         Islands.Clear();
         foreach (var s in list) Islands.Add(new IslandSummaryRow(s));
+        _rebuilding = false;
         EmptyText = Islands.Count > 0 ? "" : _feed.Islands.Count > 0 ? "No island matches." : "No islands captured yet - visit an island with the island feed on.";
         Candidates.Clear();
         foreach (var c in _feed.CandidateStatuses)
             Candidates.Add(new IslandCandidateRow(c.Name, c.Code.ToString(), c.Hits.ToString(), c.LastSeenUtc?.ToLocalTime().ToString("HH:mm:ss") ?? "-"));
         var sel = Islands.FirstOrDefault(r => r.InstanceGuid == keep);
-        if (sel is null && Selected is null) { RefreshDetail(); return; }
-        Selected = sel;
+        if (sel == Selected) OnSelectedChanged(sel);
+        else Selected = sel;
     }
 
     void RefreshDetail()
