@@ -87,16 +87,6 @@ public sealed class CombatTracker
                             Hit(target, Num(p.GetValueOrDefault((byte)2)), p.GetValueOrDefault((byte)6).ObjectToLong(),
                                 (int)(p.GetValueOrDefault((byte)7).ObjectToLong() ?? -1), done);
                         break;
-                    case "HealthUpdates":
-                        if (p.GetValueOrDefault((byte)0).ObjectToLong() is { } t && p.GetValueOrDefault((byte)2) is System.Collections.IList changes)
-                        {
-                            var causers = p.GetValueOrDefault((byte)6) as System.Collections.IList;
-                            var spells = p.GetValueOrDefault((byte)7) as System.Collections.IList;
-                            for (var i = 0; i < changes.Count; i++)
-                                Hit(t, Num(changes[i]), causers != null && i < causers.Count ? causers[i].ObjectToLong() : null,
-                                    (int)(spells != null && i < spells.Count ? spells[i].ObjectToLong() ?? -1 : -1), done);
-                        }
-                        break;
                     case "InCombatStateUpdate":
                         if (p.GetValueOrDefault((byte)0).ObjectToLong() is { } id)
                             InCombat(id, p.GetValueOrDefault((byte)1).ObjectToBool() || p.GetValueOrDefault((byte)2).ObjectToBool());
@@ -331,8 +321,7 @@ public sealed class CombatTracker
     {
         double d => d,
         float f => f,
-        IConvertible c => c.ToDouble(System.Globalization.CultureInfo.InvariantCulture),
-        _ => 0,
+        _ => v.ObjectToLong() ?? 0,
     };
 
     private Actor Get(long id)
