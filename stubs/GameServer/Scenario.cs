@@ -1,0 +1,43 @@
+// Stand-in for the game's server: the scripted series it sends, as plain (kind, name, parameters).
+// The layouts are the ones the app's trackers read; values vary with the round so totals rise.
+static class Scenario
+{
+    public static List<Step> Build(DateTime utc, int round)
+    {
+        var now = utc.Ticks;
+        var party = new Guid("6f1c2a3b-4d5e-4f60-8a9b-0c1d2e3f4a5b");
+        var mate = new Guid("1a2b3c4d-5e6f-4a1b-9c2d-3e4f5a6b7c8d");
+        var self = 100L + round * 10;
+        string Offer(string type, long unit, int q, long id) =>
+            $"{{\"Id\":{id},\"ItemTypeId\":\"T6_HEAD_LEATHER_FEY@2\",\"QualityLevel\":{q},\"UnitPriceSilver\":{unit},\"Amount\":1,\"AuctionType\":\"{type}\"}}";
+        return
+        [
+            new("RESPONSE", "Join", new() { [8] = 3005 }),
+            new("EVENT", "NewCharacter", new() { [0] = self, [1] = "Alice", [7] = party.ToByteArray(), [8] = "StandInGuild" }),
+            new("EVENT", "NewCharacter", new() { [0] = self + 1, [1] = "Bob", [7] = party.ToByteArray() }),
+            new("EVENT", "PartyJoined", new() { [5] = new object[] { party.ToByteArray(), mate.ToByteArray() } }),
+            new("EVENT", "PartyPlayerJoined", new() { [1] = mate.ToByteArray(), [2] = "Bob" }, Crc: true),
+            new("EVENT", "HealthUpdate", new() { [0] = 500L, [2] = -600d, [6] = self }, Unreliable: true),
+            new("EVENT", "HealthUpdate", new() { [0] = 500L, [2] = -300d, [6] = self + 1 }, Unreliable: true),
+            new("EVENT", "UpdateFame", new() { [1] = (round + 1) * 1_000_000L, [2] = 1_000_000L, [5] = true, [17] = 0f }),
+            new("EVENT", "UpdateMoney", new() { [1] = (round + 2) * 12_340_000L }),
+            new("EVENT", "TakeSilver", new() { [3] = 50_000L, [5] = 10_000L }),
+            new("EVENT", "MightAndFavorReceivedEvent", new() { [1] = 50_000L, [4] = 20_000L }),
+            new("ENCRYPTED", "", new()),
+            new("RESPONSE", "ChangeCluster", new() { [0] = "5c1d9e2a-0000@0000-HOME-ISLAND" }),
+            new("EVENT", "FarmableObjectInfo", new() { [0] = 1000L + round, [4] = 720_000_000L, [5] = now }),
+            new("EVENT", "LaborerObjectInfo", new() { [0] = 2000L, [1] = "Ada", [2] = "Smith", [8] = utc.AddHours(2).Ticks }),
+            new("EVENT", "NewBuilding", new() { [0] = 3000L, [3] = "T4_FARM", [4] = new[] { 1f, 2f }, [11] = "Alice" }),
+            new("RESPONSE", "Join", new() { [8] = 3005 }),
+            // Long enough to be sent in fragments.
+            new("RESPONSE", "AuctionGetOffers", new() { [0] = Enumerable.Range(0, 12).Select(i => Offer("offer", 1_250_000_000 + i * 10_000_000L, 3, 9000 + i)).ToArray() }),
+            new("RESPONSE", "AuctionGetRequests", new() { [0] = new[] { Offer("request", 900_000_000, 3, 8000), Offer("request", 1_100_000_000, 3, 8001) } }),
+            new("RESPONSE", "AssetOverview", new()
+            {
+                [0] = now, [2] = new long[] { 3007, 3003, 3005 }, [3] = new long[] { 1, 3, 4 },
+                [4] = new long[] { 1234, 56, 7 }, [5] = new long[] { 4_567_890_000, 120_000_000, 5_000_000 },
+                [6] = new[] { "", "Alt Char", "" }, [8] = new[] { "", "3003", "BLACKBANK-3005" },
+            }),
+        ];
+    }
+}
