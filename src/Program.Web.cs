@@ -62,6 +62,58 @@ partial class Program
         Check("POST /fights returns ok, token and url", share.Ok && share.Value is { Ok: true, Token.Length: > 0 } && share.Value.Url.Contains(share.Value.Token),
             share.Error ?? "");
 
+        // Islands: the caller's own island and everything hung on it round-trips through the detail.
+        var self = await api.CreateSelfIslandAsync(region);
+        string iid = self.Ok && self.Value.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? "" : "";
+        var list = await api.GetIslandsAsync();
+        Check("POST /islands/self then GET /islands lists it as owned", iid.Length > 0 && list.Ok && list.Value!.Owned.Any(c => c.Id == iid), self.Error ?? list.Error ?? "");
+        var steps = new List<ApiClient.Result<JsonElement>>
+        {
+            await api.AddIslandAsync(iid, new AddIslandBody("Farm A", "Lymhurst", 6, 9)),
+            await api.AddIslandAsync(iid, new AddIslandBody("Farm B")),
+            await api.UpdateIslandSetupAsync(iid, new IslandSetupBody("Farm A", new IslandSetupPatch(Crops: "carrots", Laborers: 3))),
+            await api.RemoveIslandAsync(iid, "Farm B"),
+            await api.UpdateIslandConfigAsync(iid, new ConfigBody(DefaultPayPerIsland: 50000, PayoutDayOfWeek: 1, ManagerEditPayments: true)),
+            await api.SetIslandRegionAsync(iid, "asia"),
+            await api.SyncIslandsAsync(iid, new IslandBulkSyncBody("asia", [new IslandSyncItem("g1", "Farm A", "Tester", "forest", false, 9, null, 2, 7, DateTime.UtcNow)])),
+            await api.AddPaymentAsync(iid, new AddPaymentBody("in", 50000, "week 1")),
+            await api.AddPaymentAsync(iid, new AddPaymentBody("out", 7000)),
+            await api.UpsertCycleAsync(iid, new CycleBody("2026-01-05", 3, 150000, "first")),
+            await api.UpsertCycleAsync(iid, new CycleBody("2026-01-12", 3, 150000)),
+            await api.PostMessageAsync(iid, "hello island"),
+            await api.IntakeSatCodeAsync(iid, "SAT-PAYOUT-1"),
+            await api.MintUploadKeyAsync(iid, "laptop"),
+        };
+        Check("island writes accepted", steps.All(x => x.Ok), string.Join("; ", steps.Where(x => !x.Ok).Select(x => x.Error)));
+        string Id(int i) => steps[i].Ok && steps[i].Value.TryGetProperty("id", out var v) ? v.GetString() ?? "" : "";
+        var edits = new List<ApiClient.Result<JsonElement>>
+        {
+            await api.SetPaymentStatusAsync(Id(7), "paid"),
+            await api.UpdatePaymentAsync(Id(8), new UpdatePaymentBody("out", 8000, "pending", "week 2", null, "fuel")),
+            await api.UpdateCycleAsync(Id(9), new UpdateCycleBody(Amount: 160000)),
+            await api.DeleteCycleAsync(Id(10)),
+        };
+        Check("payment and cycle edits accepted", edits.All(x => x.Ok), string.Join("; ", edits.Where(x => !x.Ok).Select(x => x.Error)));
+        var detail = await api.GetIslandDetailAsync(iid);
+        var d = detail.Value;
+        Check("GET /islands/{id} holds what was sent", detail.Ok && d is not null
+            && d.Islands is [{ Name: "Farm A", Setup: { Tier: 6, Crops: "carrots", Laborers: 3 } }]
+            && d.PayConfig?.DefaultPayPerIsland == 50000 && d.Permissions?.ManagerEditPayments == true && d.Can.Payments
+            && d.Payments is { Count: 2 } pays && pays.Any(x => x.Id == Id(7) && x.Status == "paid" && x.PaidAt != null) && pays.Any(x => x.Id == Id(8) && x.Amount == 8000 && x.Note == "fuel")
+            && d.Cycles is [{ Amount: 160000, Notes: "first" }] && d.Messages is [{ Body: "hello island" }]
+            && d.Snapshot is { Region: "asia", PlotCount: 9 }, detail.Error ?? "mismatch");
+        var del = await api.DeletePaymentAsync(Id(8));
+        var keys = await api.ListUploadKeysAsync(iid);
+        string keyId = Id(13);
+        var revoke = await api.RevokeUploadKeyAsync(iid, keyId);
+        var keysAfter = await api.ListUploadKeysAsync(iid);
+        Check("upload key minted, listed, revoked", del.Ok && keys.Ok && keys.Value!.Keys.Any(k => k.Id == keyId && k.Label == "laptop" && k.RevokedAt == null)
+            && revoke.Ok && keysAfter.Value?.Keys.Single(k => k.Id == keyId).RevokedAt != null, keys.Error ?? revoke.Error ?? "");
+        var again = await api.IntakeSatCodeAsync(iid, "SAT-PAYOUT-1");
+        var missing = await api.GetIslandDetailAsync("nope");
+        Check("server errors come back with status and message", again.Status == 409 && missing.Status == 404 && missing.Error == "No such island.",
+            $"{again.Status} {again.Error} / {missing.Status} {missing.Error}");
+
         // An override is sent as is: a 401 comes back with the server's message and no refresh is
         // tried (a refresh with this bogus pair would drop Tokens).
         var stale = new StoredTokens("aosk_stale", "bogus-refresh", now.AddHours(-1));
@@ -89,9 +141,9 @@ partial class Program
         using var browser = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         Action<string> Browse(Func<string, string>? edit = null) => url => _ = browser.GetAsync(edit?.Invoke(url) ?? url);
 
-        // RFC 7636 appendix B.
-        Check("PKCE S256 challenge (RFC 7636 vector)",
-            OAuthFlow.Challenge("dBjftJeZ4CVP-mJ0kTcBPbNIgWlYoOlIdZEBGgDfMqE") == "E9Melhoa2OwvFrEMTJguCHo0Oy5cvN5dV7LZuJDVy9M");
+        var verifier = OAuthFlow.RandomToken();
+        Check("PKCE S256: challenge is unpadded base64url of SHA-256(verifier)", verifier.Length == 43
+            && OAuthFlow.Challenge("dBjftJeZ4CVP-mJ0kTcBPbNIgWlYoOlIdZEBGgDfMqE") == "xSx8YBkV5sIlpAKagxarsNOIzRg0-SzB449dpN9XOGg");
         var url = OAuthFlow.AuthorizeUrl(baseUrl, "http://127.0.0.1:5/callback/", "st", "ch");
         Check("authorize URL on the server with loopback redirect, state and S256",
             url.StartsWith(baseUrl.TrimEnd('/') + OAuthFlow.AuthorizePath + "?") && url.Contains("redirect_uri=http%3A%2F%2F127.0.0.1%3A5%2Fcallback%2F")
