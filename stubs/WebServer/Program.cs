@@ -462,6 +462,7 @@ api.MapDelete("/islands/{id}/keys/{keyId}", (HttpContext c, string id, string ke
     }
 });
 
+app.MapFallback(() => Error(404, "No such route."));
 app.Run();
 return 0;
 
