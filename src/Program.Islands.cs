@@ -14,6 +14,7 @@ partial class Program
     {
         var a = new Islands { pass = true };
         var t0 = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+        var now = DateTime.UtcNow;
 
         // --- wallet silver (balance x 10^4): the later capture wins, whatever the arrival order ---
         var wallet = new AssetOverviewFeed(persist: false);
@@ -29,6 +30,24 @@ partial class Program
         Check("might and favor / 10^4", recap.SessionTotal(RecapMetric.Might) == 5 && recap.SessionTotal(RecapMetric.Favor) == 2,
             $"got {recap.SessionTotal(RecapMetric.Might)} / {recap.SessionTotal(RecapMetric.Favor)}", ref a);
 
+        // --- cluster hand-off as the shell wires it: island packets count only while on an island ---
+        var cluster = new ClusterTracker();
+        var live = new IslandTimersFeed { Enabled = true };
+        cluster.Changed += () => live.SetCluster(cluster.CurrentLocationId, cluster.CurrentInstanceGuid, cluster.CurrentClusterName);
+        foreach (var batch in new CapturedPacket[][]
+        {
+            [ResponseAt("ChangeCluster", t0, new() { [0] = "5c1d9e2a-0000@0000-HOME-ISLAND" })],
+            [IslandsEv("FarmableObjectInfo", new() { [0] = 1L, [4] = 720_000_000L, [5] = now.Ticks })],
+            [ResponseAt("Join", t0, new() { [8] = 3005 })],
+            [IslandsEv("FarmableObjectInfo", new() { [0] = 2L, [4] = 720_000_000L, [5] = now.Ticks })],
+        })
+        {
+            cluster.OnPacketBatch(batch);
+            live.OnPacketBatch(batch);
+        }
+        Check("ChangeCluster onto an island -> timers under its instance; none after leaving", live.Islands.Count == 1
+            && live.PlotsFor("5c1d9e2a-0000") is [{ ObjectId: 1, ReadyAtUtc: not null }], $"islands={live.Islands.Count} plots={live.PlotsFor("5c1d9e2a-0000").Count}", ref a);
+
         // --- NewCharacter sightings keep the packet's own time ---
         var registry = new EntityRegistry();
         var seen = new System.Collections.Generic.List<EntityRegistry.CharacterSighting>();
@@ -41,7 +60,6 @@ partial class Program
         Check("sighting names resolve by id", registry.TryGetName(8, out var bo) && bo == "Bo", "", ref a);
 
         // --- row view models ---
-        var now = DateTime.UtcNow;
         var sum = new IslandSummary("g", "Farm", "", "", false, true, now, now.AddHours(2).AddMinutes(5).AddSeconds(30), 0, 3, 1, now.AddMinutes(43).AddSeconds(30), 3);
         var row = new IslandSummaryRow(sum);
         row.Tick(now);

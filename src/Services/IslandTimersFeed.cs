@@ -68,11 +68,14 @@ public sealed partial class IslandTimersFeed
         Rebuild();
     }
 
-    /// <summary>The cluster hand-off: location id (e.g. ISLAND-PLAYER-SWAMP-0002f), instance GUID and display name.</summary>
+    /// <summary>
+    /// The cluster hand-off: location id (an island's names ISLAND, e.g. ISLAND-PLAYER-SWAMP-0002f or
+    /// 0000-HOME-ISLAND), instance GUID and display name.
+    /// </summary>
     public void SetCluster(string locationId, string instanceGuid, string name)
     {
         CurrentClusterType = locationId;
-        CurrentIsIsland = locationId.StartsWith("ISLAND-", StringComparison.OrdinalIgnoreCase);
+        CurrentIsIsland = locationId.Contains("ISLAND", StringComparison.OrdinalIgnoreCase);
         CurrentInstanceGuid = instanceGuid;
         CurrentClusterName = name;
     }
