@@ -197,6 +197,7 @@ public sealed partial class IslandsViewModel : ObservableObject
                     last is null ? "" : IslandTimersFeed.FormatHarvestSummary(last.Items.Zip(last.Counts))));
             }
             BuildMap(sel, plots);
+            foreach (var r in Timers) r.Tick(DateTime.UtcNow);
         }
         OnPropertyChanged(nameof(HasMap));
     }
