@@ -20,6 +20,10 @@ partial class Program
         var wallet = new AssetOverviewFeed(persist: false);
         wallet.OnPacketBatch([Packet("UpdateMoney", t0.AddMinutes(1), IdMsg(1234)), Packet("UpdateMoney", t0, IdMsg(999))]);
         Check("balance message -> wallet silver / 10^4, later capture wins", wallet.Liquid == new WalletSilver(1234, t0.AddMinutes(1)), $"got {wallet.Liquid}", ref a);
+        wallet.OnPacketBatch([Packet("AddSilver", t0.AddMinutes(2), AddSilverMsg(1500))]);
+        Check("AddSilver push -> wallet silver / 10^4", wallet.Liquid == new WalletSilver(1500, t0.AddMinutes(2)), $"got {wallet.Liquid}", ref a);
+        wallet.OnPacketBatch([Packet("SilverMessageReceived", t0.AddMinutes(3), ReceivedArrayMsg(1750))]);
+        Check("silver message received -> element 1 / 10^4", wallet.Liquid == new WalletSilver(1750, t0.AddMinutes(3)), $"got {wallet.Liquid}", ref a);
 
         // --- session recap: a rise of the balance is a gain; might and favor arrive scaled ---
         var recap = new RecapTracker(load: false);

@@ -14,6 +14,8 @@ public enum EventCodes
     TakeSilver = 62,
     UpdateMoney = 81,
     UpdateFame = 82,
+    AddSilver = 83,
+    SilverMessageReceived = 84,
     UpdateReSpecPoints = 85,
     UpdateCurrency = 86,
     UpdateFactionStanding = 87,

@@ -56,7 +56,7 @@ public sealed class AssetOverviewFeed
                 if (Decode(p.Parameters) is { } snap) { Latest = snap; Save(AppPaths.Bank, snap); changed = true; }
                 else UnparsedCount++;
             }
-            else if (p.Kind == "EVENT" && p.Name == "UpdateMoney" && p.Parameters.GetValueOrDefault(1).ObjectToLong() is { } raw && raw >= 0)
+            else if (p.Kind == "EVENT" && WalletBalance(p) is { } raw && raw >= 0)
             {
                 if (Liquid is not null && Liquid.CapturedAtUtc > p.Utc) continue;
                 Liquid = new WalletSilver(raw / Wire, p.Utc);
@@ -66,6 +66,15 @@ public sealed class AssetOverviewFeed
         }
         if (changed) Changed?.Invoke();
     }
+
+    // The balance (x 10^4) comes as key 1 of a balance message or an AddSilver push, or as element 1
+    // of the key-0 array of a "silver message received" push.
+    static long? WalletBalance(CapturedPacket p) => p.Name switch
+    {
+        "UpdateMoney" or "AddSilver" => p.Parameters.GetValueOrDefault(1).ObjectToLong(),
+        "SilverMessageReceived" => p.Parameters.GetValueOrDefault(0) is Array { Length: > 1 } a ? a.GetValue(1).ObjectToLong() : null,
+        _ => null,
+    };
 
     /// <summary>Null when key 0 or a required array (2-5) is missing; rows stop at the shortest required array.</summary>
     internal static BankSnapshot? Decode(Dictionary<byte, object> p)
