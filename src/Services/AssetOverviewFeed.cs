@@ -15,7 +15,7 @@ public sealed record BankItemsSnapshot(DateTime CapturedAtUtc, string LocationNa
 /// <summary>
 /// Bank feed. An <c>AssetOverview</c> response (key 0 capture time in UTC ticks; keys 2-8 parallel
 /// arrays: 2 location id, 3 location type, 4 item count, 5 value ×10⁴, 6 owner, 7 location name,
-/// 8 tab) becomes <see cref="Latest"/>; an <c>UpdateMoney</c> event (key 1 = silver ×10⁴) becomes
+/// 8 tab) becomes <see cref="Latest"/>; a wallet balance event (×10⁴, see WalletBalance) becomes
 /// <see cref="Liquid"/>. With persist on, both are loaded from and written to bank.json,
 /// bank-items.json and wallet.json.
 /// </summary>
