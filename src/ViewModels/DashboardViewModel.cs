@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using VeldeRo.App.Services;
 
 namespace VeldeRo.App.ViewModels;
@@ -130,8 +131,35 @@ public partial class DashboardViewModel : ObservableObject
         RefreshZones();
     }
 
+    // Session controls on the fame tile; the shell sets Copy to its clipboard.
+    public Func<string, Task>? Copy { get; set; }
+    public bool CanStartSession => _recap.CanStart;
+    public bool SessionLive => _recap.SessionLive;
+    public bool HasSession => _recap.HasSession;
+    public string PauseText => _recap.IsPaused ? "Resume" : "Pause";
+
+    [RelayCommand]
+    private void StartSession() { _recap.Start(); RefreshRecap(); }
+
+    [RelayCommand]
+    private void PauseSession()
+    {
+        if (_recap.IsPaused) _recap.Resume(); else _recap.Pause();
+        RefreshRecap();
+    }
+
+    [RelayCommand]
+    private void StopSession() { _recap.Stop(); RefreshRecap(); }
+
+    [RelayCommand]
+    private Task CopySession() => Copy?.Invoke(_recap.CopyText()) ?? Task.CompletedTask;
+
     private void RefreshRecap()
     {
+        OnPropertyChanged(nameof(CanStartSession));
+        OnPropertyChanged(nameof(SessionLive));
+        OnPropertyChanged(nameof(HasSession));
+        OnPropertyChanged(nameof(PauseText));
         if (!_recap.HasSession)
         {
             SessionValue = "-";

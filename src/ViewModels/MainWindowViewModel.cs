@@ -108,7 +108,7 @@ public partial class MainWindowViewModel : ObservableObject
             () => ShowScreen("CaptureLog"));
         Link = new LinkViewModel(Api, Settings);
         Link.Linked += (cfg, method) => { IsLinked = true; ApplyConfig(cfg, method); };
-        Dashboard = new DashboardViewModel(Api, _recap, _islands, _maps, _combat);
+        Dashboard = new DashboardViewModel(Api, _recap, _islands, _maps, _combat) { Copy = Clipboard.CopyAsync };
         Market = new MarketViewModel(_market);
         Events = new EventsViewModel(_events);
         Bank = new BankViewModel(_bank);
