@@ -48,7 +48,7 @@ public static class DiagnosticBundle
                     sb.Append("\n== ").Append(Path.GetFileName(f)).Append(" ==\n").Append(log);
                 }
             }
-            string dir = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            string dir = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify);
             if (string.IsNullOrEmpty(dir)) dir = AppPaths.BaseDir;
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, $"veldero-diagnostics-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
