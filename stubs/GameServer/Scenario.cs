@@ -12,7 +12,7 @@ static class Scenario
             $"{{\"Id\":{id},\"ItemTypeId\":\"T6_HEAD_LEATHER_FEY@2\",\"QualityLevel\":{q},\"UnitPriceSilver\":{unit},\"Amount\":1,\"AuctionType\":\"{type}\"}}";
         return
         [
-            new("RESPONSE", "Join", new() { [8] = 3005 }),
+            new("RESPONSE", "Join", new() { [0] = self, [2] = "Alice", [8] = 3005 }),
             new("EVENT", "NewCharacter", new() { [0] = self, [1] = "Alice", [7] = party.ToByteArray(), [8] = "StandInGuild" }),
             new("EVENT", "NewCharacter", new() { [0] = self + 1, [1] = "Bob", [7] = party.ToByteArray() }),
             new("EVENT", "PartyJoined", new() { [5] = new object[] { party.ToByteArray(), mate.ToByteArray() } }),
@@ -28,7 +28,7 @@ static class Scenario
             new("EVENT", "FarmableObjectInfo", new() { [0] = 1000L + round, [4] = 720_000_000L, [5] = now }),
             new("EVENT", "LaborerObjectInfo", new() { [0] = 2000L, [1] = "Ada", [2] = "Smith", [8] = utc.AddHours(2).Ticks }),
             new("EVENT", "NewBuilding", new() { [0] = 3000L, [3] = "T4_FARM", [4] = new[] { 1f, 2f }, [11] = "Alice" }),
-            new("RESPONSE", "Join", new() { [8] = 3005 }),
+            new("RESPONSE", "Join", new() { [0] = self, [2] = "Alice", [8] = 3005 }),
             // Long enough to be sent in fragments.
             new("RESPONSE", "AuctionGetOffers", new() { [0] = Enumerable.Range(0, 12).Select(i => Offer("offer", 1_250_000_000 + i * 10_000_000L, 3, 9000 + i)).ToArray() }),
             new("RESPONSE", "AuctionGetRequests", new() { [0] = new[] { Offer("request", 900_000_000, 3, 8000), Offer("request", 1_100_000_000, 3, 8001) } }),
