@@ -20,6 +20,7 @@ public enum EventCodes
     UpdateCurrency = 86,
     UpdateFactionStanding = 87,
     InCombatStateUpdate = 92,
+    DestinyBoardInfo = 113,
     PartyJoined = 212,
     PartyDisbanded = 213,
     PartyPlayerJoined = 214,
