@@ -126,7 +126,7 @@ public partial class MarketViewModel : ObservableObject
         Locations.Clear();
         foreach (var l in _feed.LocationSummaries)
             Locations.Add(new MarketLocationDisplay(
-                l.LocationId.Length > 0 ? l.LocationId : "(unknown location)",
+                l.LocationId.Length > 0 ? Place(l.LocationId) : "(unknown location)",
                 l.RowCount.ToString(),
                 l.PendingCount > 0 ? l.PendingCount.ToString() : "-",
                 l.LastObservedUtc.ToLocalTime().ToString("HH:mm:ss"),
@@ -140,7 +140,7 @@ public partial class MarketViewModel : ObservableObject
                 o.Side.Length > 0 ? o.Side : "-",
                 o.Amount.ToString(),
                 FormatWireSilver(o.UnitPriceSilver),
-                o.LocationId.Length > 0 ? o.LocationId : "-",
+                o.LocationId.Length > 0 ? Place(o.LocationId) : "-",
                 FormatExpiry(o.Expires)));
 
         Trades.Clear();
@@ -161,6 +161,8 @@ public partial class MarketViewModel : ObservableObject
         OnPropertyChanged(nameof(HasLocations));
         OnPropertyChanged(nameof(HasTrades));
     }
+
+    static string Place(string id) => ClusterNameMap.Shared.TryResolve(id, out var n) ? n : id;
 
     /// Wire unit price 10000 = 1 silver; 0 means "not supplied" - show that as "-", never a fake zero.
     static string FormatWireSilver(long raw) =>

@@ -38,6 +38,22 @@ static class Scenario
                 [4] = new long[] { 1234, 56, 7 }, [5] = new long[] { 4_567_890_000, 120_000_000, 5_000_000 },
                 [6] = new[] { "", "Alt Char", "" }, [8] = new[] { "", "3003", "BLACKBANK-3005" },
             }),
+            // Own open orders (one sell, one buy), then two marketplace summary mails and their reads.
+            new("RESPONSE", "AuctionGetMyOpenAuctions", new() { [0] = new[]
+            {
+                $"{{\"Id\":123456789012,\"ItemTypeId\":\"T4_BAG\",\"QualityLevel\":1,\"UnitPriceSilver\":35000000,\"Amount\":{10 + round},\"AuctionType\":\"offer\",\"Expires\":\"{utc.AddDays(7):s}\",\"LocationId\":3005}}",
+                $"{{\"Id\":123456789013,\"ItemTypeId\":\"T5_BAG\",\"QualityLevel\":2,\"UnitPriceSilver\":20000000,\"Amount\":5,\"AuctionType\":\"request\",\"Expires\":\"{utc.AddDays(3):s}\",\"LocationId\":4002}}",
+            } }),
+            new("RESPONSE", "GetMailInfos", new()
+            {
+                [3] = new[] { 700L + round * 2, 701L + round * 2 }, [7] = new[] { "Caerleon", "Fort Sterling" },
+                [11] = new[] { "MARKETPLACE_SELLORDER_FINISHED_SUMMARY", "MARKETPLACE_BUYORDER_EXPIRED_SUMMARY" },
+                [12] = new[] { utc.AddMinutes(-30).Ticks, utc.AddMinutes(-5).Ticks },
+            }),
+            new("RESPONSE", "ReadMail", new() { [0] = 700L + round * 2, [1] = $"{10 + round}|T4_BAG|{(10 + round) * 35_000_000L}|35000000" }),
+            new("RESPONSE", "ReadMail", new() { [0] = 701L + round * 2, [1] = "2|10|20000000|T5_BAG|123" }),
+            // Destiny-board skill indexes (key 1) and their levels (key 2).
+            new("EVENT", "DestinyBoardInfo", new() { [1] = new[] { 39, 43, 201, 676 }, [2] = new[] { 50 + round, 30, 12, 80 } }),
         ];
     }
 }
