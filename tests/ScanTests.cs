@@ -33,7 +33,7 @@ public class ScanTests
         Assert.True(r.Ok, r.Error);
         Assert.False(r.LowConfidence);
         Assert.Equal((2, 2, 3), (r.AddedCount, r.RemovedCount, r.ShiftedCount));
-        Assert.Contains(new ProtocolChange(ProtocolChangeType.Shifted, "EventCodes", "UpdateFame", (int)EventCodes.UpdateFame, 83), r.Changes);
+        Assert.Contains(new ProtocolChange(ProtocolChangeType.Shifted, "EventCodes", "UpdateFame", (int)EventCodes.UpdateFame, 88), r.Changes);
         Assert.Contains(new ProtocolChange(ProtocolChangeType.Added, "OperationCodes", "GetClusterMapInfo", null, 301), r.Changes);
         Assert.Contains(new ProtocolChange(ProtocolChangeType.Removed, "OperationCodes", "ReadMail", (int)OperationCodes.ReadMail, null), r.Changes);
         Assert.Equal(r.Fingerprint, new ProtocolScanService().Scan(NewClient()).Fingerprint);

@@ -19,7 +19,7 @@ public static class StandInClient
     {
         var ev = Enum.GetValues<EventCodes>().ToDictionary(e => e.ToString(), e => (int)e);
         var op = Enum.GetValues<OperationCodes>().ToDictionary(e => e.ToString(), e => (int)e);
-        ev[nameof(EventCodes.UpdateFame)] = 83;                   // shifted
+        ev[nameof(EventCodes.UpdateFame)] = 88;                   // shifted
         ev[nameof(EventCodes.PartyPlayerLeft)] = 216;             // shifted
         ev.Remove(nameof(EventCodes.FarmBuildingInfo));           // removed
         ev["NewLootChest"] = 400;                                 // added
