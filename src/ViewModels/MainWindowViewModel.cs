@@ -228,6 +228,7 @@ public partial class MainWindowViewModel : ObservableObject
         UpdateCapture();
         _ = Dashboard.LoadBonusAsync(PushRegion);
         _ = Islands.RefreshServerAsync();
+        if (_settings.RaidMergeEnabled) Settings.RefreshRaidGroupsCommand.Execute(null);   // resolves the saved group
     }
 
     private static string AuthMethodOf(ApiClient api) => api.Tokens != null ? "browser sign-in" : "device key";
