@@ -7,7 +7,7 @@ static class Scenario
         var now = utc.Ticks;
         var party = new Guid("6f1c2a3b-4d5e-4f60-8a9b-0c1d2e3f4a5b");
         var mate = new Guid("1a2b3c4d-5e6f-4a1b-9c2d-3e4f5a6b7c8d");
-        var self = 100L + round * 10;
+        var self = 100L;   // the same ids every round: one fight, one meter row per player
         string Offer(string type, long unit, int q, long id) =>
             $"{{\"Id\":{id},\"ItemTypeId\":\"T6_HEAD_LEATHER_FEY@2\",\"QualityLevel\":{q},\"UnitPriceSilver\":{unit},\"Amount\":1,\"AuctionType\":\"{type}\"}}";
         return
