@@ -49,13 +49,21 @@ public class ShellTests
         Assert.Equal(["AB12"], saved.CertPins!);
     }
 
+    // The settings file holds the raid group's token; the report shows the group by name only.
+    [Fact]
+    public void DiagnosticFileHoldsNoRaidGroupToken()
+    {
+        Directory.CreateDirectory(AppPaths.BaseDir);
+        AppSettingsStore.Save(AppSettings.Default with { CaptureOn = false, RaidGroupToken = "rgtoken42" });
+        var path = DiagnosticBundle.Build("state");
+        Assert.NotNull(path);
+        Assert.DoesNotContain("rgtoken42", File.ReadAllText(path));
+    }
+
     [Fact]
     public void MainWindowOpensEveryScreen()
     {
-        var home = Directory.CreateTempSubdirectory("veldero-shell-").FullName;
-        Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        Directory.CreateDirectory(AppPaths.BaseDir);
+        Directory.CreateDirectory(AppPaths.BaseDir);   // under the temporary HOME (TestHome)
         // Capture off: the test opens no capture device.
         AppSettingsStore.Save(AppSettings.Default with { CaptureOn = false });
 

@@ -77,6 +77,27 @@ public class WebTests(WebServerFixture server) : IClassFixture<WebServerFixture>
         Assert.Contains("pin-check: ALL PASS", output);
     }
 
+    // Refresh keeps the chosen group, though clearing the list makes the combo box write a null selection.
+    [Fact]
+    public async Task RaidGroupRefreshKeepsTheSelection()
+    {
+        var api = new ApiClient { BaseUrl = server.BaseUrl, DeviceKey = WebServerFixture.Key };
+        var made = await api.CreateRaidGroupAsync("Night Raid");
+        Assert.True(made.Ok, made.Error);
+        AppSettings? saved = null;
+        var overlay = new OverlayServer(new DestinyFeed(), new ToastService(), OverlaySettings.Default, persist: false);
+        var vm = new VeldeRo.App.ViewModels.SettingsViewModel(AppSettings.Default with { RaidMergeEnabled = true, RaidGroupToken = made.Value!.Token },
+            () => { }, () => { }, u => saved = u, overlay, new ClipboardService(), new ToastService(), api, () => { });
+        vm.RaidGroups.CollectionChanged += (_, e) =>
+        {
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset) vm.SelectedRaidGroup = null;
+        };
+        await vm.RefreshRaidGroupsCommand.ExecuteAsync(null);
+        await vm.RefreshRaidGroupsCommand.ExecuteAsync(null);
+        Assert.Equal("Night Raid", vm.SelectedRaidGroup?.Name);
+        Assert.Equal(made.Value.Token, saved?.RaidGroupToken);
+    }
+
     // Concurrent 401s share one refresh: the stand-in rotates refresh tokens, so a second refresh
     // with the same token would be refused and drop the pair.
     [Fact]

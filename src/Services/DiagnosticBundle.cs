@@ -5,8 +5,9 @@ using System.Text.RegularExpressions;
 namespace VeldeRo.App.Services;
 
 /// <summary>
-/// "Report a problem": the state summary, settings and recent logs in one text file, scrubbed of
-/// keys, IP addresses and player names, written to the Desktop.
+/// "Report a problem": the state summary and recent logs in one text file, scrubbed of keys, IP
+/// addresses and player names, written to the Desktop. The settings file stays out: it holds the
+/// raid group token, which the summary shows by name only.
 /// </summary>
 public static class DiagnosticBundle
 {
@@ -37,8 +38,6 @@ public static class DiagnosticBundle
             sb.Append("VeldeRo diagnostics ").Append(DateTime.UtcNow.ToString("u")).Append('\n');
             sb.Append("os: ").Append(Environment.OSVersion).Append('\n');
             sb.Append("\n== state ==\n").Append(stateSummary);
-            if (File.Exists(AppPaths.Settings))
-                sb.Append("\n== settings ==\n").Append(File.ReadAllText(AppPaths.Settings)).Append('\n');
             if (Directory.Exists(AppPaths.Logs))
             {
                 foreach (var f in Directory.GetFiles(AppPaths.Logs, "*.log").OrderByDescending(File.GetLastWriteTimeUtc).Take(2).Reverse())

@@ -20,6 +20,8 @@ public sealed class IslandSync
     /// <summary>The last outcome: null before the first push, "" when it went through, else the client's error.</summary>
     public string? LastError { get; private set; }
     public event Action? Pushed;
+    /// <summary>Raised once POST /islands/self has given the own island's id, so the island list can refresh.</summary>
+    public event Action? SelfCreated;
 
     public IslandSync(IslandTimersFeed feed, ApiClient api)
     {
@@ -40,6 +42,7 @@ public sealed class IslandSync
             if (!made.Ok) return Fail(made.Error);
             _selfId = made.Value.ValueKind == JsonValueKind.Object && made.Value.TryGetProperty("id", out var id) ? id.GetString() : null;
             if (_selfId is null) return Fail("server returned no island id");
+            SelfCreated?.Invoke();
         }
         var body = new IslandBulkSyncBody(Region, _feed.Islands.Where(s => s.Tracked).Select(s => new IslandSyncItem(
             s.InstanceGuid, s.DisplayName, s.Owner.Length > 0 ? s.Owner : null, s.Biome.Length > 0 ? s.Biome : null, s.IsGuild,

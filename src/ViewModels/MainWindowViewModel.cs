@@ -139,6 +139,7 @@ public partial class MainWindowViewModel : ObservableObject
         _region.RegionChanged += r => Dispatcher.UIThread.Post(() => OnRegionChanged(r));
         _cluster.Changed += OnClusterChanged;
         _combat.FightFinalized += f => Dispatcher.UIThread.Post(() => _ = OnFightFinalized(f));
+        _islandSync.SelfCreated += () => Dispatcher.UIThread.Post(() => _ = Islands.RefreshServerAsync());
         _bank.Changed += () => Dashboard.SetBankSnapshot(_bank.Latest);
         Dashboard.SetBankSnapshot(_bank.Latest);
         if (_recap.RestoredLiveAsPaused)

@@ -277,7 +277,10 @@ public partial class SettingsViewModel : ObservableObject
             _toast.Info("Raid groups", res.Error ?? "could not load groups");
             return;
         }
+        // Clear() makes the combo box write a null selection, whose hook drops the token: keep it.
+        var token = _raidGroupToken;
         RaidGroups.Clear();
+        _raidGroupToken = token;
         // Only approved groups are offered. A saved token for an unapproved group finds no match
         // here.
         foreach (var g in res.Value.Where(g => g.Approved))
@@ -286,6 +289,7 @@ public partial class SettingsViewModel : ObservableObject
         // after every refresh.
         var match = RaidGroups.FirstOrDefault(o => o.Token == _raidGroupToken);
         if (match != null) SelectedRaidGroup = match;
+        else Persist();
     }
 
     [ObservableProperty] private string _newRaidGroupName = "";

@@ -72,7 +72,7 @@ public partial class CombatView : UserControl
             Margin = new Thickness(0, 0, 8, 0),
         };
         Grid.SetColumn(nameBox, 4);
-        // The TextBox binds two-way by default, so typing writes to EditName.
+        // The TextBox binds two-way by default, so typing writes to Label.
         nameBox.Bind(TextBox.TextProperty, new Binding("Label"));
         grid.Children.Add(nameBox);
 
