@@ -9,7 +9,8 @@ namespace VeldeRo.App;
 partial class Program
 {
     // Hidden maintenance mode: the AssetOverview decode, the wallet event, the Bank screen's
-    // grouping and the /bank/sync body, over a feed that never touches the user's files.
+    // grouping, the /bank/sync body and the items of an opened bank, over a feed that never
+    // touches the user's files.
     private static int BankCheck()
     {
         // The screen formats with N0; the expected texts below use invariant separators.
@@ -73,6 +74,35 @@ partial class Program
         var wasUnpushed = feed.HasUnpushed;
         if (push is not null) feed.MarkPushed(push);
         Check("unpushed until marked", wasUnpushed && !feed.HasUnpushed, "", ref b);
+
+        // --- items of an opened bank (a BankVaultContents response) on the Bank screen ---
+        feed.OnPacketBatch([Other("BankVaultContents", new()
+        {
+            [0] = 3007L, [2] = new[] { "Main", "Gear" }, [3] = new long[] { 0, 0, 1, 1 },
+            [4] = new long[] { 1201, 1202, 4321, 1301 }, [5] = new[] { "T4_BAG", "T5_BAG", "", "T6_HEAD_LEATHER_FEY@2" },
+            [6] = new[] { "Bag", "Large Bag", "", "Leather Hood" }, [7] = new long[] { 1, 12, 3, 1 }, [8] = new[] { "", "", "", "Alt Char" },
+        })]);
+        var items = feed.LatestItems;
+        Check("items: each tab counts its stacks, location resolved", items is not null && items.LocationName == cityName
+            && string.Join(",", items.Tabs.Select(t => $"{t.DisplayName}={t.ItemCount}")) == "Main=2,Gear=2",
+            $"tabs={string.Join(",", items?.Tabs.Select(t => $"{t.DisplayName}={t.ItemCount}") ?? [])}", ref b);
+        Check("unresolved item index shows as #<index>", items?.Stacks[2] is { UniqueName: "#4321", ResolvedName: "#4321", TabName: "Gear" }, $"got {items?.Stacks[2]}", ref b);
+        var vm = b.realVm;
+        Check("All chip first and selected, all stacks listed", string.Join(",", vm.TabChips.Select(c => c.Label + c.Count)) == "All,Main2,Gear2"
+            && vm.SelectedChip?.Filter is null && vm.Results.Count == 4 && vm.ResultSummary == "4 matches" && vm.HasItems,
+            $"chips={string.Join(",", vm.TabChips.Select(c => c.Label + c.Count))} results={vm.Results.Count}", ref b);
+        vm.SelectedChip = vm.TabChips[2];
+        Check("tab chip filters, context names tab and owner", string.Join(";", vm.Results.Select(r => $"{r.Unique} {r.Qty} {r.Context}"))
+            == "#4321 x3 Gear;T6_HEAD_LEATHER_FEY@2 x1 Gear · Alt Char", string.Join(";", vm.Results.Select(r => $"{r.Unique} {r.Qty} {r.Context}")), ref b);
+        vm.SelectedChip = vm.TabChips[0];
+        vm.Search = "bag";
+        Check("search matches names across tabs", string.Join(",", vm.Results.Select(r => r.Name + r.Qty)) == "Bagx1,Large Bagx12"
+            && vm.ResultSummary == "2 matches", $"{vm.ResultSummary}: {string.Join(",", vm.Results.Select(r => r.Name))}", ref b);
+        vm.Search = "";
+        var unparsed = feed.UnparsedCount;
+        feed.OnPacketBatch([Other("BankVaultContents", new() { [2] = new[] { "Main" }, [3] = new long[] { 0 } })]);
+        Check("malformed items packet leaves the last snapshot", ReferenceEquals(items, feed.LatestItems)
+            && feed.UnparsedCount == unparsed + 1 && vm.Results.Count == 4, "", ref b);
 
         Console.WriteLine(b.pass ? "bank-check: ALL PASS" : "bank-check: FAILED");
         return b.pass ? 0 : 1;

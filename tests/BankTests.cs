@@ -42,4 +42,15 @@ public class BankTests
         f.OnPacketBatch([Overview(full.Where(kv => kv.Key != 0).ToDictionary())]);
         Assert.Same(first, f.Latest);
     }
+
+    // The items of the last opened bank come back after a restart (under the tests' temporary HOME).
+    [Fact]
+    public void BankItemsComeBackAfterARestart()
+    {
+        new AssetOverviewFeed().OnPacketBatch([new(DateTime.UtcNow, "RESPONSE", 0, "BankVaultContents", new()
+            { [0] = 3007L, [2] = new[] { "Main" }, [3] = new long[] { 0 }, [4] = new long[] { 1201 }, [7] = new long[] { 5 } })]);
+        var vm = new VeldeRo.App.ViewModels.BankViewModel(new AssetOverviewFeed());
+        Assert.Equal(["All", "Main"], vm.TabChips.Select(c => c.Label));
+        Assert.Equal("#1201 x5 Main", vm.Results.Select(r => $"{r.Unique} {r.Qty} {r.Context}").Single());
+    }
 }

@@ -42,6 +42,7 @@ public enum OperationCodes
     ReadMail = 151,
     FarmableHarvest = 189,
     AssetOverview = 260,
+    BankVaultContents = 261,
 }
 
 public static class CompiledCodes

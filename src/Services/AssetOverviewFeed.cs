@@ -15,9 +15,10 @@ public sealed record BankItemsSnapshot(DateTime CapturedAtUtc, string LocationNa
 /// <summary>
 /// Bank feed. An <c>AssetOverview</c> response (key 0 capture time in UTC ticks; keys 2-8 parallel
 /// arrays: 2 location id, 3 location type, 4 item count, 5 value ×10⁴, 6 owner, 7 location name,
-/// 8 tab) becomes <see cref="Latest"/>; a wallet balance event (×10⁴, see WalletBalance) becomes
-/// <see cref="Liquid"/>. With persist on, both are loaded from and written to bank.json,
-/// bank-items.json and wallet.json.
+/// 8 tab) becomes <see cref="Latest"/>; a <c>BankVaultContents</c> response, the items of an opened
+/// bank or vault (see DecodeItems), becomes <see cref="LatestItems"/>; a wallet balance event (×10⁴,
+/// see WalletBalance) becomes <see cref="Liquid"/>. With persist on, all three are loaded from and
+/// written to bank.json, bank-items.json and wallet.json.
 /// </summary>
 public sealed class AssetOverviewFeed
 {
@@ -54,6 +55,11 @@ public sealed class AssetOverviewFeed
             if (p.Kind == "RESPONSE" && p.Name == "AssetOverview")
             {
                 if (Decode(p.Parameters) is { } snap) { Latest = snap; Save(AppPaths.Bank, snap); changed = true; }
+                else UnparsedCount++;
+            }
+            else if (p.Kind == "RESPONSE" && p.Name == "BankVaultContents")
+            {
+                if (DecodeItems(p.Parameters, p.Utc) is { } items) { LatestItems = items; Save(AppPaths.BankItems, items); changed = true; }
                 else UnparsedCount++;
             }
             else if (p.Kind == "EVENT" && WalletBalance(p) is { } raw && raw >= 0)
@@ -97,6 +103,36 @@ public sealed class AssetOverviewFeed
                 i < owners.Length ? owners[i] ?? "" : "", i < tabs.Length ? tabs[i] ?? "" : ""));
         }
         return new BankSnapshot(new DateTime(ticks, DateTimeKind.Utc), rows.Sum(r => r.EstimatedValueSilver), rows);
+    }
+
+    /// <summary>
+    /// The items of an opened bank or vault: key 0 location id, 1 location name (optional), 2 tab
+    /// names; keys 3-8 parallel arrays, one entry a stack: 3 tab (index into key 2), 4 item index,
+    /// 5 item unique name ("" = not resolved, shown as "#&lt;index&gt;"), 6 item display name, 7
+    /// quantity, 8 owner. Null when key 2 or a required array (3, 4, 7) is missing; stacks stop at
+    /// the shortest required array. A tab counts its stacks.
+    /// </summary>
+    internal static BankItemsSnapshot? DecodeItems(Dictionary<byte, object> p, DateTime utc)
+    {
+        if (p.GetValueOrDefault(2) is not string[] tabNames || p.GetValueOrDefault(3) is not Array tabOf
+            || p.GetValueOrDefault(4) is not Array indexes || p.GetValueOrDefault(7) is not Array quantities) return null;
+        var uniques = p.GetValueOrDefault(5) as string[] ?? [];
+        var names = p.GetValueOrDefault(6) as string[] ?? [];
+        var owners = p.GetValueOrDefault(8) as string[] ?? [];
+        var id = p.GetValueOrDefault(0) is string s ? s : p.GetValueOrDefault(0).ObjectToLong()?.ToString() ?? "";
+        var location = p.GetValueOrDefault(1) is string { Length: > 0 } nm ? nm
+            : ClusterNameMap.Shared.TryResolve(id, out var resolved) ? resolved : id;
+        var n = new[] { tabOf.Length, indexes.Length, quantities.Length }.Min();
+        var stacks = new List<BankItemStack>(n);
+        for (var i = 0; i < n; i++)
+        {
+            var tab = tabOf.GetValue(i).ObjectToLong() is { } t && t >= 0 && t < tabNames.Length ? tabNames[t] : null;
+            var unique = i < uniques.Length && uniques[i] is { Length: > 0 } u ? u : "#" + indexes.GetValue(i).ObjectToLong();
+            stacks.Add(new BankItemStack(unique, i < names.Length && names[i] is { Length: > 0 } dn ? dn : unique,
+                quantities.GetValue(i).ObjectToLong(), tab, i < owners.Length && owners[i] is { Length: > 0 } o ? o : null));
+        }
+        var tabs = tabNames.Select(t => new BankItemTab(t, stacks.Count(st => st.TabName == t))).ToList();
+        return new BankItemsSnapshot(utc, location, tabs, stacks);
     }
 
     /// <summary>The /bank/sync body for <see cref="Latest"/>; null when there is none.</summary>

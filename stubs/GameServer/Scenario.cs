@@ -38,6 +38,14 @@ static class Scenario
                 [4] = new long[] { 1234, 56, 7 }, [5] = new long[] { 4_567_890_000, 120_000_000, 5_000_000 },
                 [6] = new[] { "", "Alt Char", "" }, [8] = new[] { "", "3003", "BLACKBANK-3005" },
             }),
+            // An opened bank: two tabs, four stacks, one item index the client could not resolve.
+            new("RESPONSE", "BankVaultContents", new()
+            {
+                [0] = 3005L, [2] = new[] { "Main", "Gear" }, [3] = new long[] { 0, 0, 1, 1 },
+                [4] = new long[] { 1201, 1202, 4321, 1301 }, [5] = new[] { "T4_BAG", "T5_BAG", "", "T6_HEAD_LEATHER_FEY@2" },
+                [6] = new[] { "Bag", "Large Bag", "", "Leather Hood" }, [7] = new long[] { 1, 12 + round, 3, 1 },
+                [8] = new[] { "", "", "", "Alt Char" },
+            }),
             // Own open orders (one sell, one buy), then two marketplace summary mails and their reads.
             new("RESPONSE", "AuctionGetMyOpenAuctions", new() { [0] = new[]
             {
