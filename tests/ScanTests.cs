@@ -23,7 +23,7 @@ public class ScanTests
         Assert.True(exit == 0, output);
         Assert.Contains($"client v{StandInClient.Version}", output);
         Assert.Contains("scan-check: fingerprint ", output);
-        Assert.Contains("2 added, 2 removed, 3 shifted", output);
+        Assert.Contains("3 added, 2 removed, 3 shifted", output);
     }
 
     [Fact]
@@ -32,7 +32,7 @@ public class ScanTests
         var r = new ProtocolScanService().Scan(NewClient());
         Assert.True(r.Ok, r.Error);
         Assert.False(r.LowConfidence);
-        Assert.Equal((2, 2, 3), (r.AddedCount, r.RemovedCount, r.ShiftedCount));
+        Assert.Equal((3, 2, 3), (r.AddedCount, r.RemovedCount, r.ShiftedCount));
         Assert.Contains(new ProtocolChange(ProtocolChangeType.Shifted, "EventCodes", "UpdateFame", (int)EventCodes.UpdateFame, 88), r.Changes);
         Assert.Contains(new ProtocolChange(ProtocolChangeType.Added, "OperationCodes", "GetClusterMapInfo", null, 301), r.Changes);
         Assert.Contains(new ProtocolChange(ProtocolChangeType.Removed, "OperationCodes", "ReadMail", (int)OperationCodes.ReadMail, null), r.Changes);

@@ -10,6 +10,8 @@ namespace VeldeRo.Stubs.GameClient;
 public static class StandInClient
 {
     public const string Version = "1.0.29-standin";
+    /// <summary>The added world-event name; the game-server stand-in sends it when it speaks as this client.</summary>
+    public const string WorldEvent = "WorldEventStateChanged";
 
     /// <summary>Where AlbionClientLocator looks on Linux when Settings name no path.</summary>
     public static string DefaultDir(string home) => Path.Combine(home, "Games", "AlbionStandIn");
@@ -23,6 +25,7 @@ public static class StandInClient
         ev[nameof(EventCodes.PartyPlayerLeft)] = 216;             // shifted
         ev.Remove(nameof(EventCodes.FarmBuildingInfo));           // removed
         ev["NewLootChest"] = 400;                                 // added
+        ev[WorldEvent] = 401;                                     // added: a world-event signal
         op[nameof(OperationCodes.ChangeCluster)] = 36;            // shifted
         op.Remove(nameof(OperationCodes.ReadMail));               // removed
         op["GetClusterMapInfo"] = 301;                            // added

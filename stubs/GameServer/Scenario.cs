@@ -64,4 +64,10 @@ static class Scenario
             new("EVENT", "DestinyBoardInfo", new() { [1] = new[] { 39, 43, 201, 676 }, [2] = new[] { 50 + round, 30, 12, 80 } }),
         ];
     }
+
+    static readonly string[] WorldEventStates = ["announced", "open", "contested", "closed"];
+
+    /// <summary>The stand-in client's world-event signal (id at key 0, state at key 1); its state moves on each round.</summary>
+    public static Step WorldEvent(string name, int round) =>
+        new("EVENT", name, new() { [0] = 7L, [1] = WorldEventStates[round % WorldEventStates.Length] });
 }
