@@ -3,6 +3,9 @@
 // and answers from what it holds and what it is sent, so the app's ApiClient can make real round trips.
 //   dotnet WebServer.dll --port 5080 --key apsk_dev=Tester [--key apsk_other=Other] [--region europe]
 //                        [--token-ttl 3600] [--bonus 15:ORE:Thetford:12]
+//                        [--capture on|off] [--min-version 0.0.0] [--feed-off destiny|market|events ...]
+//                        [--override-name EVENT:88=UpdateFame ...] [--override-alias EVENT:88=82 ...]
+// The last five set what /config answers; the defaults answer capture on, any version, all feeds on, no overrides.
 // The first key's user is the one the sign-in page approves.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -13,7 +16,8 @@ using System.Text.Json.Nodes;
 var opts = ParseArgs(args);
 if (!opts.TryGetValue("port", out var portArg) || !int.TryParse(portArg[0], out int port) || !opts.ContainsKey("key"))
 {
-    Console.Error.WriteLine("usage: WebServer --port N --key apsk_...[=Name] [--key ...] [--region R] [--token-ttl S] [--bonus tier:category:city:modifier]");
+    Console.Error.WriteLine("usage: WebServer --port N --key apsk_...[=Name] [--key ...] [--region R] [--token-ttl S] [--bonus tier:category:city:modifier]"
+        + " [--capture on|off] [--min-version V] [--feed-off NAME ...] [--override-name KIND:CODE=Name ...] [--override-alias KIND:CODE=N ...]");
     return 2;
 }
 string region = opts.TryGetValue("region", out var r) ? r[0] : "europe";
@@ -30,6 +34,16 @@ var bonus = (opts.TryGetValue("bonus", out var b) ? b : []).Select(s => s.Split(
     .Select(p => new JsonObject { ["tier"] = int.Parse(p[0]), ["category"] = p[1],
         ["bestCity"] = new JsonObject { ["name"] = p[2], ["modifier"] = double.Parse(p[3], System.Globalization.CultureInfo.InvariantCulture) } })
     .ToList();
+
+bool capture = !(opts.TryGetValue("capture", out var cap) && cap[0] == "off");
+string minVersion = opts.TryGetValue("min-version", out var mv) ? mv[0] : "0.0.0";
+var feedsOff = opts.TryGetValue("feed-off", out var fo) ? fo : [];
+var overrideNames = new JsonObject();
+foreach (var (k, v) in Pairs("override-name")) overrideNames[k] = v;
+var overrideAliases = new JsonObject();
+foreach (var (k, v) in Pairs("override-alias")) overrideAliases[k] = int.Parse(v);
+IEnumerable<(string, string)> Pairs(string name) => (opts.TryGetValue(name, out var l) ? l : [])
+    .Select(e => e.Split('=', 2)).Where(p => p.Length == 2).Select(p => (p[0], p[1]));
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -108,10 +122,10 @@ User Me(HttpContext c) => (User)c.Items["user"]!;
 
 api.MapGet("/config", (HttpContext c) => Results.Json(new
 {
-    captureEnabled = true,
-    minAppVersion = "0.0.0",
-    feeds = new { destiny = true, market = true, events = true },
-    protocolOverrides = new { names = new { }, aliases = new { } },
+    captureEnabled = capture,
+    minAppVersion = minVersion,
+    feeds = new { destiny = !feedsOff.Contains("destiny"), market = !feedsOff.Contains("market"), events = !feedsOff.Contains("events") },
+    protocolOverrides = new JsonObject { ["names"] = overrideNames.DeepClone(), ["aliases"] = overrideAliases.DeepClone() },
     user = new { id = Me(c).Id, displayName = Me(c).DisplayName },
     region,
 }));
