@@ -95,9 +95,8 @@ public sealed class AssetOverviewFeed
         var rows = new List<BankLocationRow>(n);
         for (var i = 0; i < n; i++)
         {
-            var id = ids.GetValue(i) is string s ? s : ids.GetValue(i).ObjectToLong()?.ToString() ?? "";
-            var name = i < names.Length && names[i] is { Length: > 0 } nm ? nm
-                : ClusterNameMap.Shared.TryResolve(id, out var resolved) ? resolved : id;
+            var id = IdText(ids.GetValue(i));
+            var name = LocationName(i < names.Length ? names[i] : null, id);
             rows.Add(new BankLocationRow(id, name, (int)(types.GetValue(i).ObjectToLong() ?? 0),
                 counts.GetValue(i).ObjectToLong() ?? 0, (values.GetValue(i).ObjectToLong() ?? 0) / Wire,
                 i < owners.Length ? owners[i] ?? "" : "", i < tabs.Length ? tabs[i] ?? "" : ""));
@@ -119,9 +118,8 @@ public sealed class AssetOverviewFeed
         var uniques = p.GetValueOrDefault(5) as string[] ?? [];
         var names = p.GetValueOrDefault(6) as string[] ?? [];
         var owners = p.GetValueOrDefault(8) as string[] ?? [];
-        var id = p.GetValueOrDefault(0) is string s ? s : p.GetValueOrDefault(0).ObjectToLong()?.ToString() ?? "";
-        var location = p.GetValueOrDefault(1) is string { Length: > 0 } nm ? nm
-            : ClusterNameMap.Shared.TryResolve(id, out var resolved) ? resolved : id;
+        var id = IdText(p.GetValueOrDefault(0));
+        var location = LocationName(p.GetValueOrDefault(1) as string, id);
         var n = new[] { tabOf.Length, indexes.Length, quantities.Length }.Min();
         var stacks = new List<BankItemStack>(n);
         for (var i = 0; i < n; i++)
@@ -134,6 +132,13 @@ public sealed class AssetOverviewFeed
         var tabs = tabNames.Select(t => new BankItemTab(t, stacks.Count(st => st.TabName == t))).ToList();
         return new BankItemsSnapshot(utc, location, tabs, stacks);
     }
+
+    // A location id comes as a string or a number.
+    static string IdText(object? v) => v is string s ? s : v.ObjectToLong()?.ToString() ?? "";
+
+    // The name the packet gives, else the one ClusterNameMap resolves for the id, else the id.
+    static string LocationName(string? given, string id) =>
+        given is { Length: > 0 } ? given : ClusterNameMap.Shared.TryResolve(id, out var resolved) ? resolved : id;
 
     /// <summary>The /bank/sync body for <see cref="Latest"/>; null when there is none.</summary>
     public BankSyncPayload? BuildPush(bool optIn)
