@@ -48,10 +48,15 @@ public sealed class FileSecretStore : ISecretStore
 
     public void Save(string path, byte[] plaintext)
     {
-        File.WriteAllBytes(path, plaintext);
-        // File.SetUnixFileMode is unsupported on Windows, so the guard keeps this class usable
-        // there.
+        // The file is created owner-only and an existing one is narrowed before the secret is
+        // written, so the plaintext is never readable by others. Unix modes are unsupported on
+        // Windows, so the guards keep this class usable there.
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
         if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        using var stream = new FileStream(path, options);
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(stream.SafeFileHandle, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        stream.Write(plaintext);
     }
 }
