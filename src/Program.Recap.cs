@@ -55,17 +55,17 @@ partial class Program
         Feed("UpdateFame", new() { [2] = (long)(100 * Fix), [5] = true, [10] = (long)(20 * Fix), [17] = 0f });
         Check("fame: base 100 + premium 50 + additional 20 = 170", Total(RecapMetric.Fame) == 170, $"{Total(RecapMetric.Fame)}");
         Feed("UpdateFame", new() { [2] = (long)(100 * Fix), [17] = 0.5f });
-        Check("fame: a positive key 17 resets the multiplier to 1", Total(RecapMetric.Fame) == 270, $"{Total(RecapMetric.Fame)}");
+        Check("fame: a positive key 17 scales (100 * 1.5)", Total(RecapMetric.Fame) == 320, $"{Total(RecapMetric.Fame)}");
         Feed("UpdateFame", new() { [2] = (long)(100 * Fix), [17] = -0.5f });
-        Check("fame: a negative key 17 scales (100 * 0.5)", Total(RecapMetric.Fame) == 320, $"{Total(RecapMetric.Fame)}");
+        Check("fame: a negative key 17 leaves the multiplier at 1", Total(RecapMetric.Fame) == 420, $"{Total(RecapMetric.Fame)}");
         Feed("UpdateFame", new() { [2] = (long)(100 * Fix), [10] = new long[] { 5 } });
-        Check("fame: additional fame sent as an array is ignored", Total(RecapMetric.Fame) == 420, $"{Total(RecapMetric.Fame)}");
+        Check("fame: additional fame sent as an array is ignored", Total(RecapMetric.Fame) == 520, $"{Total(RecapMetric.Fame)}");
         Feed("UpdateFame", new() { [1] = (long)(1000 * Fix) });
         Feed("UpdateFame", new() { [1] = (long)(1050 * Fix) });
-        Check("fame: a bare key 1 is a running total (seed, then +50)", Total(RecapMetric.Fame) == 470, $"{Total(RecapMetric.Fame)}");
+        Check("fame: a bare key 1 is a running total (seed, then +50)", Total(RecapMetric.Fame) == 570, $"{Total(RecapMetric.Fame)}");
         Feed("UpdateFame", new() { [2] = (long)(10 * Fix), [1] = (long)(2000 * Fix) });
         Feed("UpdateFame", new() { [1] = (long)(14000 * Fix) });
-        Check("fame: key 1 beside a base resets the baseline without a gain", Total(RecapMetric.Fame) == 12480, $"{Total(RecapMetric.Fame)}");
+        Check("fame: key 1 beside a base resets the baseline without a gain", Total(RecapMetric.Fame) == 12580, $"{Total(RecapMetric.Fame)}");
 
         // Other gains.
         Feed("TakeSilver", new() { [3] = 50000L, [5] = 10000L });
@@ -84,7 +84,7 @@ partial class Program
         Check("per hour is 0 below one active second", r.SessionPerHour(RecapMetric.Fame) == 0 && Row(RecapMetric.Fame).SessionPerHour == 0);
 
         now = t0.AddMinutes(30);
-        Check("rate = total*3600/active seconds", r.SessionActiveSeconds == 1800 && r.SessionPerHour(RecapMetric.Fame) == 24960,
+        Check("rate = total*3600/active seconds", r.SessionActiveSeconds == 1800 && r.SessionPerHour(RecapMetric.Fame) == 25160,
             $"{r.SessionActiveSeconds} {r.SessionPerHour(RecapMetric.Fame)}");
 
         // Pause: the clock stops, gains are dropped, baselines move.
@@ -155,7 +155,7 @@ partial class Program
         var text = r.CopyText();
         Check("copy text heads with the state", text.StartsWith("VELDERO recap (Stopped)\n") || text.StartsWith("VELDERO recap (Stopped)\r\n"),
             text.Split('\n')[0]);
-        Check("copy text numbers are invariant N0", text.Contains("12,480") && text.Contains("Mining (active 10m 00s)"), text.Replace("\n", " | "));
+        Check("copy text numbers are invariant N0", text.Contains("12,580") && text.Contains("Mining (active 10m 00s)"), text.Replace("\n", " | "));
         Check("FormatDuration 65 s and 3723 s",
             RecapTracker.FormatDuration(65) == "01m 05s" && RecapTracker.FormatDuration(3723) == "1h 02m 03s");
 
@@ -164,7 +164,7 @@ partial class Program
         back.LoadFrom(stoppedJson);
         Check("JSON writes enums as strings", stoppedJson.Contains("\"State\":\"Stopped\"") && stoppedJson.Contains("\"Fame\":"), stoppedJson);
         Check("a Stopped session restores Stopped with its totals",
-            back.State == RecapState.Stopped && !back.RestoredLiveAsPaused && back.SessionTotal(RecapMetric.Fame) == 12480
+            back.State == RecapState.Stopped && !back.RestoredLiveAsPaused && back.SessionTotal(RecapMetric.Fame) == 12580
             && back.Snapshot().Activities.Count == 2 && back.SessionActiveSeconds == 4200);
 
         r.Start();

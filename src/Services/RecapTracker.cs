@@ -106,9 +106,9 @@ public sealed class RecapTracker
         {
             // Key 17 carries only the extra multiplier (0.1 maps to 1.1), not the final value.
             eventBonus = 1 + rawEventMultiplier;
-            // Any positive extra multiplier is reset to 1, so only a zero or negative key 17 ever
-            // changes eventBonus here.
-            if ((eventBonus - 1) * 100 > 0) eventBonus = 1;
+            // A zero or negative extra multiplier leaves eventBonus at 1, so only a positive key 17
+            // (a bonus period) scales the fame.
+            if ((eventBonus - 1) * 100 <= 0) eventBonus = 1;
         }
         // Example: base 100, premium set, additional 20, key 17 = 0 gives (100 + 50 + 20) * 1 =
         // 170.
