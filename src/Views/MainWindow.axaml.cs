@@ -1,4 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Data.Converters;
+using Avalonia.Interactivity;
+using VeldeRo.App.ViewModels;
 
 namespace VeldeRo.App.Views;
 
@@ -7,15 +11,15 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        DataContext = new ViewModels.MainWindowViewModel();
+        DataContext = new MainWindowViewModel();
     }
 
     /// <summary>
     /// Attaches the host after loading; skipped if DataContext was replaced by another type.
     /// </summary>
-    protected override void OnLoaded(Avalonia.Interactivity.RoutedEventArgs e)
+    protected override void OnLoaded(RoutedEventArgs e)
     {
         base.OnLoaded(e);
-        (DataContext as ViewModels.MainWindowViewModel)?.AttachHost(this);
+        (DataContext as MainWindowViewModel)?.AttachHost(this);
     }
 }
