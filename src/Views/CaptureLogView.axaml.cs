@@ -1,6 +1,8 @@
+using Avalonia.Controls;
+
 namespace VeldeRo.App.Views;
 
-public partial class CaptureLogView : global::Avalonia.Controls.UserControl
+public partial class CaptureLogView : UserControl
 {
     public CaptureLogView()
     {

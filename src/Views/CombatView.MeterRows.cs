@@ -11,12 +11,12 @@ using Avalonia.Media;
 namespace VeldeRo.App.Views;
 
 /// <summary>
-/// Combat-Log (Slice 5): Spalten + Total-Zeile + Spell-Aufklapp-Liste.
+/// Combat meter rows: figure columns and the expandable spell list.
 /// </summary>
 public partial class CombatView : UserControl
 {
     /// <summary>
-    /// Zeile je Kämpfer: Rang, Name, Zahlenspalten, Anteilsbalken und aufklappbare Spell-Liste.
+    /// One row per fighter: rank, name, figure columns, share bar and expandable spell list.
     /// </summary>
     private static Control BuildMeterRowItem()
     {
@@ -71,7 +71,7 @@ public partial class CombatView : UserControl
             Margin = new Thickness(8, 0, 4, 0),
             BorderThickness = new Thickness(1),
             HorizontalAlignment = HorizontalAlignment.Left,
-            Width = 118,
+            Width = MeterRowVm.BarTrackPx,
             VerticalAlignment = VerticalAlignment.Center,
             Child = fill
         };

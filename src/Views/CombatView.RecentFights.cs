@@ -9,8 +9,8 @@ namespace VeldeRo.App.Views;
 
 public partial class CombatView : UserControl
 {
-    // One row of the recorded-fights list: time, duration, total, title, an editable name and a save button.
-    internal static readonly IDataTemplate SavedFightRowTemplate =
+    // One row of the recorded-fights list: time, duration, total, top contributor, an editable name and a save button.
+    internal static readonly IDataTemplate RecentFightRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildRecentFightRowItem());
 
     private static Control BuildRecentFightRowItem()
@@ -24,7 +24,7 @@ public partial class CombatView : UserControl
         // only resolves once the row is attached.
         border.Bind(Border.BorderBrushProperty, border.GetResourceObservable("Line"));
 
-        // Only the title column is star-sized, so it absorbs width changes and needs the ellipsis
+        // Only the top-contributor column is star-sized, so it absorbs width changes and needs the ellipsis
         // below.
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("82,74,90,*,180,70") };
         border.Child = grid;
@@ -54,7 +54,7 @@ public partial class CombatView : UserControl
         total.Bind(TextBlock.TextProperty, new Binding("TotalDamage"));
         grid.Children.Add(total);
 
-        var title = new TextBlock
+        var topContributor = new TextBlock
         {
             FontSize = 12.5,
             FontWeight = FontWeight.SemiBold,
@@ -62,9 +62,9 @@ public partial class CombatView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        Grid.SetColumn(title, 3);
-        title.Bind(TextBlock.TextProperty, new Binding("TopContributor"));
-        grid.Children.Add(title);
+        Grid.SetColumn(topContributor, 3);
+        topContributor.Bind(TextBlock.TextProperty, new Binding("TopContributor"));
+        grid.Children.Add(topContributor);
 
         var nameBox = new TextBox
         {

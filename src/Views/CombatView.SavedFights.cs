@@ -35,6 +35,17 @@ namespace VeldeRo.App.Views
             label.Bind(TextBox.TextProperty, new Binding("Label"));
             grid.Children.Add(label);
 
+            var date = new TextBlock
+            {
+                FontSize = 12,
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            date.Classes.Add("mono");
+            date.Classes.Add("dim");
+            Grid.SetColumn(date, 1);
+            date.Bind(TextBlock.TextProperty, new Binding("Date"));
+            grid.Children.Add(date);
+
             var duration = new TextBlock
             {
                 FontSize = 12,
@@ -42,31 +53,20 @@ namespace VeldeRo.App.Views
             };
             duration.Classes.Add("mono");
             duration.Classes.Add("dim");
-            Grid.SetColumn(duration, 1);
-            duration.Bind(TextBlock.TextProperty, new Binding("Date"));
+            Grid.SetColumn(duration, 2);
+            duration.Bind(TextBlock.TextProperty, new Binding("Duration"));
             grid.Children.Add(duration);
 
-            var damage = new TextBlock
-            {
-                FontSize = 12,
-                VerticalAlignment = VerticalAlignment.Center,
-            };
-            damage.Classes.Add("mono");
-            damage.Classes.Add("dim");
-            Grid.SetColumn(damage, 2);
-            damage.Bind(TextBlock.TextProperty, new Binding("Duration"));
-            grid.Children.Add(damage);
-
-            var summary = new TextBlock
+            var zone = new TextBlock
             {
                 FontSize = 12,
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis,
             };
-            summary.Classes.Add("dim");
-            Grid.SetColumn(summary, 3);
-            summary.Bind(TextBlock.TextProperty, new Binding("Zone"));
-            grid.Children.Add(summary);
+            zone.Classes.Add("dim");
+            Grid.SetColumn(zone, 3);
+            zone.Bind(TextBlock.TextProperty, new Binding("Zone"));
+            grid.Children.Add(zone);
 
             var share = new Button
             {

@@ -10,7 +10,7 @@ using VeldeRo.PhotonWire;
 using VeldeRo.Stubs.GameClient;
 
 int rounds = Arg("--rounds", 1), delay = Arg("--delay", 300), port = Arg("--port", 5056);
-var client = args.Contains("--client-codes") ? StandInClient.Tables().ToDictionary(t => (t.Enum, t.Name), t => t.Code) : null;
+var clientCodes = args.Contains("--client-codes") ? StandInClient.Tables().ToDictionary(t => (t.Enum, t.Name), t => t.Code) : null;
 using var sink = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));        // bound, so no ICMP unreachable
 using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
 var to = (IPEndPoint)sink.Client.LocalEndPoint!;
@@ -19,7 +19,7 @@ int sent = 0;
 for (var r = 0; r < rounds; r++)
 {
     var steps = Scenario.Build(DateTime.UtcNow, r);
-    if (client is not null) steps.Add(Scenario.WorldEvent(StandInClient.WorldEvent, r));
+    if (clientCodes is not null) steps.Add(Scenario.WorldEvent(StandInClient.WorldEvent, r));
     foreach (var step in steps)
     {
         var code = step.Kind == "ENCRYPTED" ? 0 : Code(step);
@@ -35,7 +35,7 @@ Console.WriteLine($"game-server: {sent} datagrams sent from 127.0.0.1:{port} to 
 int? Code(Step s)
 {
     var en = s.Kind == "EVENT" ? "EventCodes" : "OperationCodes";
-    if (client is not null) return client.TryGetValue((en, s.Name), out var c) ? c : null;
+    if (clientCodes is not null) return clientCodes.TryGetValue((en, s.Name), out var c) ? c : null;
     return s.Kind == "EVENT" ? (int)Enum.Parse<EventCodes>(s.Name) : (int)Enum.Parse<OperationCodes>(s.Name);
 }
 

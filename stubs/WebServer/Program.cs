@@ -73,21 +73,21 @@ app.MapGet("/oauth/authorize", (HttpRequest req) =>
 app.MapPost("/oauth/token", async (HttpRequest req) =>
 {
     var f = await req.ReadFormAsync();
-    IResult Grant(string why) => Results.BadRequest(new { error = "invalid_grant", error_description = why });
+    IResult InvalidGrant(string why) => Results.BadRequest(new { error = "invalid_grant", error_description = why });
     User user;
     lock (state)
     {
         switch (f["grant_type"].ToString())
         {
             case "authorization_code":
-                if (!state.Codes.Remove(f["code"].ToString(), out var c) || c.Expires < DateTimeOffset.UtcNow) return Grant("unknown, used or expired code");
-                if (c.RedirectUri != f["redirect_uri"]) return Grant("redirect_uri does not match");
+                if (!state.Codes.Remove(f["code"].ToString(), out var c) || c.Expires < DateTimeOffset.UtcNow) return InvalidGrant("unknown, used or expired code");
+                if (c.RedirectUri != f["redirect_uri"]) return InvalidGrant("redirect_uri does not match");
                 var hash = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(f["code_verifier"].ToString()))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-                if (hash != c.Challenge) return Grant("PKCE verifier does not match");
+                if (hash != c.Challenge) return InvalidGrant("PKCE verifier does not match");
                 user = c.User;
                 break;
             case "refresh_token":
-                if (!state.Refresh.Remove(f["refresh_token"].ToString(), out var u)) return Grant("unknown or used refresh token");
+                if (!state.Refresh.Remove(f["refresh_token"].ToString(), out var u)) return InvalidGrant("unknown or used refresh token");
                 user = u;
                 break;
             default:
