@@ -273,9 +273,8 @@ public sealed class ApiClient
             // Trimming the trailing slash keeps a BaseUrl ending in "/" from producing a double
             // slash before the path.
             using var req = new HttpRequestMessage(method, BaseUrl.TrimEnd('/') + path);
-            var key = bearer;
-            if (!string.IsNullOrEmpty(key))
-                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
+            if (!string.IsNullOrEmpty(bearer))
+                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
             if (body is not null)
                 req.Content = new StringContent(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json");
 
@@ -285,8 +284,7 @@ public sealed class ApiClient
             var text = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
             {
-                string err = ServerError(resp, text);
-                return new Result<T>(default, err, (int)resp.StatusCode);
+                return new Result<T>(default, ServerError(resp, text), (int)resp.StatusCode);
             }
             // An empty or whitespace body is parsed as JSON null, so a successful call with no
             // content comes back as "Empty response from server." with no status, not as a
@@ -317,16 +315,16 @@ public sealed class ApiClient
         {
             using var doc = JsonDocument.Parse(body);
             var rootEl = doc.RootElement;
-            if (rootEl.ValueKind == System.Text.Json.JsonValueKind.Object)
+            if (rootEl.ValueKind == JsonValueKind.Object)
             {
                 if (rootEl.TryGetProperty("error", out var err)
-                    && err.ValueKind == System.Text.Json.JsonValueKind.Object
-                    && err.TryGetProperty("message", out var m) && m.ValueKind == System.Text.Json.JsonValueKind.String)
+                    && err.ValueKind == JsonValueKind.Object
+                    && err.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String)
                     return m.GetString()!;
                 // Checked after the nested form, so a string "error" field wins over a top-level
                 // "message".
                 foreach (var field in new[] { "error", "message" })
-                    if (rootEl.TryGetProperty(field, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String)
+                    if (rootEl.TryGetProperty(field, out var v) && v.ValueKind == JsonValueKind.String)
                         return v.GetString()!;
             }
         }

@@ -76,20 +76,20 @@ public sealed class CombatTracker
                 var p = e.Parameters;
                 if (e.Kind == "RESPONSE" && e.Name == "Join")
                 {
-                    if (p.GetValueOrDefault((byte)0).ObjectToLong() is { } me) LocalPlayerId = me;
+                    if (p.GetValueOrDefault(0).ObjectToLong() is { } me) LocalPlayerId = me;
                     continue;
                 }
                 if (e.Kind != "EVENT") continue;
                 switch (e.Name)
                 {
                     case "HealthUpdate":
-                        if (p.GetValueOrDefault((byte)0).ObjectToLong() is { } target)
-                            Hit(target, Num(p.GetValueOrDefault((byte)2)), p.GetValueOrDefault((byte)6).ObjectToLong(),
-                                (int)(p.GetValueOrDefault((byte)7).ObjectToLong() ?? -1), done);
+                        if (p.GetValueOrDefault(0).ObjectToLong() is { } target)
+                            Hit(target, Num(p.GetValueOrDefault(2)), p.GetValueOrDefault(6).ObjectToLong(),
+                                (int)(p.GetValueOrDefault(7).ObjectToLong() ?? -1), done);
                         break;
                     case "InCombatStateUpdate":
-                        if (p.GetValueOrDefault((byte)0).ObjectToLong() is { } id)
-                            InCombat(id, p.GetValueOrDefault((byte)1).ObjectToBool() || p.GetValueOrDefault((byte)2).ObjectToBool());
+                        if (p.GetValueOrDefault(0).ObjectToLong() is { } id)
+                            InCombat(id, p.GetValueOrDefault(1).ObjectToBool() || p.GetValueOrDefault(2).ObjectToBool());
                         break;
                 }
             }

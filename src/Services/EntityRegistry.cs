@@ -23,14 +23,14 @@ public sealed class EntityRegistry
         {
             if (e.Kind != "EVENT" || e.Name != "NewCharacter") continue;
             var p = e.Parameters;
-            if (p.GetValueOrDefault((byte)0).ObjectToLong() is not { } id) continue;
-            var name = p.GetValueOrDefault((byte)1) as string;
+            if (p.GetValueOrDefault(0).ObjectToLong() is not { } id) continue;
+            var name = p.GetValueOrDefault(1) as string;
             if (string.IsNullOrEmpty(name)) continue;
-            var guild = p.GetValueOrDefault((byte)8) as string;
+            var guild = p.GetValueOrDefault(8) as string;
             lock (_gate)
             {
                 _names[id] = name;
-                if (p.GetValueOrDefault((byte)7).ObjectToGuid() is { } g) _guids[id] = g;
+                if (p.GetValueOrDefault(7).ObjectToGuid() is { } g) _guids[id] = g;
             }
             Seen?.Invoke(new CharacterSighting(id, name, string.IsNullOrEmpty(guild) ? null : guild, e.Utc));
         }

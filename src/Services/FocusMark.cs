@@ -1,6 +1,6 @@
 namespace VeldeRo.App.Services;
 
 /// <summary>
-/// Focus-Marker der Inselkarte: Position, Crop-Bezeichnung und Zeitpunkt der Markierung.
+/// Focus marker on the island map: position, crop name and time of marking.
 /// </summary>
 public sealed record FocusMark(float PosX, float PosY, string Crop, DateTime MarkedAtUtc);

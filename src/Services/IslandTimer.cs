@@ -1,9 +1,9 @@
 namespace VeldeRo.App.Services;
 
 /// <summary>
-/// Laufender Produktions-/Recharge-Timer eines Inselbolzen.
+/// Running production or recharge timer of an island plot.
 /// </summary>
-/// <param name="LastSeenUtc">Zeitpunkt des letzten Ticks.</param>
+/// <param name="LastSeenUtc">Time of the last tick.</param>
 public sealed record IslandTimer(
     long ObjectId,
     IslandTimerKind Kind,

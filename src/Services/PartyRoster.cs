@@ -44,10 +44,10 @@ public sealed class PartyRoster
                 case "PartyPlayerJoined":
                     // Set semantics make a repeated join, or a leave for an absent GUID, a no-op.
                     // A parameter that does not convert to a GUID is ignored.
-                    if (e.Parameters.GetValueOrDefault((byte)1).ObjectToGuid() is { } joined) _members.Add(joined);
+                    if (e.Parameters.GetValueOrDefault(1).ObjectToGuid() is { } joined) _members.Add(joined);
                     break;
                 case "PartyPlayerLeft":
-                    if (e.Parameters.GetValueOrDefault((byte)1).ObjectToGuid() is { } left) _members.Remove(left);
+                    if (e.Parameters.GetValueOrDefault(1).ObjectToGuid() is { } left) _members.Remove(left);
                     break;
                 case "PartyDisbanded":
                     _members.Clear();
@@ -65,13 +65,13 @@ public sealed class PartyRoster
     /// </summary>
     private void ResyncRoster(Dictionary<byte, object> p)
     {
-        var members = ParseGuidArray(p.GetValueOrDefault((byte)5));
+        var members = ParseGuidArray(p.GetValueOrDefault(5));
         var layout = "5/6";
         // If both parameters yield nothing, the roster is cleared and the layout is still recorded
         // as "4/5".
         if (members.Count == 0)
         {
-            members = ParseGuidArray(p.GetValueOrDefault((byte)4));
+            members = ParseGuidArray(p.GetValueOrDefault(4));
             layout = "4/5";
         }
         // Replaced, not merged, so members left from before the join are dropped.
