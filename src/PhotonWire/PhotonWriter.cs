@@ -98,9 +98,9 @@ public static class PhotonWriter
     static void ZigInt(List<byte> o, int v) => VarU(o, (uint)((v << 1) ^ (v >> 31)));
     static void ZigLong(List<byte> o, long v) => VarU(o, (ulong)((v << 1) ^ (v >> 63)));
     static void Str(List<byte> o, string s) { var b = Encoding.UTF8.GetBytes(s); VarU(o, (ulong)b.Length); o.AddRange(b); }
-    static void F32(List<byte> o, float v) => F32Bits(o, BitConverter.SingleToInt32Bits(v));
-    static void F64(List<byte> o, double v) { long b = BitConverter.DoubleToInt64Bits(v); F32Bits(o, (int)b); F32Bits(o, (int)(b >> 32)); }
-    static void F32Bits(List<byte> o, int bits) => Be(o, BinaryPrimitives.ReverseEndianness(bits));
+    static void F32(List<byte> o, float v) => Le32(o, BitConverter.SingleToInt32Bits(v));
+    static void F64(List<byte> o, double v) { long b = BitConverter.DoubleToInt64Bits(v); Le32(o, (int)b); Le32(o, (int)(b >> 32)); }
+    static void Le32(List<byte> o, int bits) => Be(o, BinaryPrimitives.ReverseEndianness(bits));
     static void Le16(List<byte> o, short v) { o.Add((byte)v); o.Add((byte)(v >> 8)); }
 
     /// <summary>One typed Protocol18 value: type code, then the value (ints and longs in their compact forms).</summary>

@@ -204,13 +204,13 @@ public sealed class MarketFeed
     private static (string Item, int Amount, long Unit)? ParseMailBody(string body, string state)
     {
         var f = body.Split('|');
-        static bool L(string s, out long v) => long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
+        static bool TryLong(string s, out long v) => long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
         if (state == "finished")
         {
-            if (f.Length < 3 || !L(f[0], out var amount) || amount <= 0 || amount > int.MaxValue || f[1].Length == 0 || !L(f[2], out var total)) return null;
+            if (f.Length < 3 || !TryLong(f[0], out var amount) || amount <= 0 || amount > int.MaxValue || f[1].Length == 0 || !TryLong(f[2], out var total)) return null;
             return (f[1], (int)amount, (long)(total / Wire / amount));
         }
-        if (f.Length < 4 || !L(f[0], out var filled) || !L(f[1], out var amt) || amt > int.MaxValue || !L(f[2], out var realized) || f[3].Length == 0) return null;
+        if (f.Length < 4 || !TryLong(f[0], out var filled) || !TryLong(f[1], out var amt) || amt > int.MaxValue || !TryLong(f[2], out var realized) || f[3].Length == 0) return null;
         return (f[3], (int)amt, filled > 0 ? (long)(realized / Wire / filled) : 0);
     }
 

@@ -1,7 +1,7 @@
 namespace VeldeRo.App.Services;
 
 /// <summary>
-/// Ответ <c>GET /api/app/config</c>.
+/// Response of <c>GET /api/app/config</c>.
 /// </summary>
 public sealed record ConfigResponse(
     bool CaptureEnabled,
@@ -13,7 +13,7 @@ public sealed record ConfigResponse(
     IReadOnlyList<string>? CertPins = null
 );
 
-/// <summary>Отчёт о неизвестном протоколе.</summary>
+/// <summary>Report of one protocol change found by the scan.</summary>
 public sealed record ProtocolChangeDto(
     string Enum,
     string Type,
@@ -22,21 +22,21 @@ public sealed record ProtocolChangeDto(
     int? ClientCode
 );
 
-/// <summary>Пакет отправки в <c>POST /api/app/protocol-report</c>.</summary>
+/// <summary>Payload sent to <c>POST /api/app/protocol-report</c>.</summary>
 public sealed record ProtocolReportPayload(
     string Fingerprint,
     string ClientVersion,
     IReadOnlyList<ProtocolChangeDto> Changes
 );
 
-/// <summary>Пакет синхронизации Destiny.</summary>
+/// <summary>Destiny sync payload.</summary>
 public sealed record DestinySyncPayload(
     string CharacterId,
     IReadOnlyDictionary<string, int> Levels,
     DateTimeOffset CapturedAt
 );
 
-/// <summary>Цена предмета с Albion Data Project.</summary>
+/// <summary>One item and quality price row of a market sync push (silver).</summary>
 public sealed record MarketPriceDto(
     string ItemId,
     int Quality,

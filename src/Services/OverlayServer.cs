@@ -20,7 +20,7 @@ public sealed class OverlayServer
     private HttpListener? _listener;
     private Timer? _heartbeat;
     private readonly object _clientsLock = new();
-    private readonly List<StreamWriter> _clients = new();
+    private readonly List<StreamWriter> _destinyClients = new();
     private readonly List<StreamWriter> _dashboardClients = new();
     private readonly List<StreamWriter> _meterClients = new();
     private readonly List<StreamWriter> _maphideClients = new();
@@ -30,9 +30,9 @@ public sealed class OverlayServer
     /// PushLive skip frames that did not change, and serves as the fallback when building a
     /// snapshot throws.
     /// </summary>
-    private string _lastDashJson = "{\"state\":\"Idle\",\"recording\":false,\"metrics\":[]}";
-    private string _lastMeterJson = "{\"fighting\":false,\"hasFight\":false,\"elapsed\":0,\"state\":\"idle\",\"showHeal\":false,\"rows\":[]}";
-    private string _lastMaphideJson = "{\"covered\":false,\"label\":\"unknown\",\"zone\":\"unknown\",\"mode\":\"auto\"}";
+    private string _lastDashJson = DefaultDashJson;
+    private string _lastMeterJson = DefaultMeterJson;
+    private string _lastMaphideJson = DefaultMaphideJson;
     private const string DefaultDashJson = "{\"state\":\"Idle\",\"recording\":false,\"metrics\":[]}";
     private const string DefaultMeterJson = "{\"fighting\":false,\"hasFight\":false,\"elapsed\":0,\"state\":\"idle\",\"showHeal\":false,\"rows\":[]}";
     private const string DefaultMaphideJson = "{\"covered\":false,\"label\":\"unknown\",\"zone\":\"unknown\",\"mode\":\"auto\"}";
@@ -244,9 +244,9 @@ public sealed class OverlayServer
         // time cannot write to a writer that is half closed.
         lock (_clientsLock)
         {
-            foreach (var w in _clients.Concat(_dashboardClients).Concat(_meterClients).Concat(_maphideClients))
+            foreach (var w in _destinyClients.Concat(_dashboardClients).Concat(_meterClients).Concat(_maphideClients))
                 try { w.Dispose(); } catch { }
-            _clients.Clear();
+            _destinyClients.Clear();
             _dashboardClients.Clear();
             _meterClients.Clear();
             _maphideClients.Clear();
@@ -302,7 +302,7 @@ public sealed class OverlayServer
                 WriteHtml(ctx, MaphideHtml);
                 break;
             case "/sse/destiny":
-                HandleSse(ctx);
+                HandleDestinyStream(ctx);
                 break;
             case "/sse/dashboard":
                 HandleStream(ctx, _dashboardClients, () => _lastDashJson);
@@ -334,7 +334,7 @@ public sealed class OverlayServer
         ctx.Response.Close();
     }
 
-    private void HandleSse(HttpListenerContext ctx)
+    private void HandleDestinyStream(HttpListenerContext ctx)
     {
         var resp = ctx.Response;
         resp.StatusCode = 200;
@@ -364,7 +364,7 @@ public sealed class OverlayServer
                 try { writer.Dispose(); } catch { }
                 return;
             }
-            _clients.Add(writer);
+            _destinyClients.Add(writer);
         }
         // The context is intentionally left open: the writer streams for the
         // life of the connection (Stop() or a failed write disposes it).
@@ -397,17 +397,17 @@ public sealed class OverlayServer
         }
     }
 
-    private void BroadcastSnapshot() => Broadcast(FormatData(BuildSnapshotJson()));
+    private void BroadcastSnapshot() => BroadcastDestiny(FormatData(BuildSnapshotJson()));
 
-    /// <summary>Broadcasts an SSE frame to every connected browser-source
+    /// <summary>Broadcasts an SSE frame to every connected destiny-stream
     /// client; writers that fail are disposed and dropped.</summary>
-    private void Broadcast(string sse) => BroadcastTo(_clients, sse);
+    private void BroadcastDestiny(string sse) => BroadcastTo(_destinyClients, sse);
 
     private void Heartbeat()
     {
         // Every channel gets the ping, including the destiny channel, which otherwise only writes
         // when the feed changes.
-        BroadcastTo(_clients, ": ping\n\n");
+        BroadcastTo(_destinyClients, ": ping\n\n");
         BroadcastTo(_dashboardClients, ": ping\n\n");
         BroadcastTo(_meterClients, ": ping\n\n");
         BroadcastTo(_maphideClients, ": ping\n\n");
@@ -541,9 +541,7 @@ public sealed class OverlayServer
         try
         {
             // Without a cluster source, both ids are empty, so the zone resolves to "unknown".
-            var ci = _clusterInfo is null ? ("", "") : _clusterInfo();
-            var locId = ci.Item1;
-            var clusterName = ci.Item2;
+            var (locId, clusterName) = _clusterInfo is null ? ("", "") : _clusterInfo();
             var zone = ZoneLabel(locId, clusterName);
 
             bool covered;

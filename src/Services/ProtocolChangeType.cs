@@ -1,16 +1,16 @@
 namespace VeldeRo.App.Services;
 
 /// <summary>
-/// Label for a difference between the verified opcode map and what the live client actually sent.
+/// Label for a difference between the compiled code tables and the installed client's metadata, matched by name.
 /// </summary>
 public enum ProtocolChangeType
 {
-    /// <summary>Wire id absent in the verified map but emitted by the live client.</summary>
+    /// <summary>The name is only in the client's table.</summary>
     Added,
 
-    /// <summary>Verified map carries the opcode but the client used it zero times.</summary>
+    /// <summary>The name is only in the compiled table.</summary>
     Removed,
 
-    /// <summary>Both present, but the captured sample diverges.</summary>
+    /// <summary>Both tables hold the name, under different codes.</summary>
     Shifted,
 }

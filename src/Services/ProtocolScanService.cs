@@ -29,11 +29,11 @@ public sealed class ProtocolScanService
             bool low = false;
             foreach (var (name, compiled) in new[] { ("EventCodes", Table<EventCodes>()), ("OperationCodes", Table<OperationCodes>()) })
             {
-                var client2 = meta.FindEnum(name, compiled.Keys)
+                var clientCodes = meta.FindEnum(name, compiled.Keys)
                               ?? throw new InvalidDataException($"enum {name} not found in {Path.GetFileName(client.MetadataPath)}");
-                changes.AddRange(Diff(name, compiled, client2));
+                changes.AddRange(Diff(name, compiled, clientCodes));
                 foreach (var a in Anchors.Where(a => a.Enum == name))
-                    low |= !client2.TryGetValue(a.Name, out int c) || c != a.Code;
+                    low |= !clientCodes.TryGetValue(a.Name, out int c) || c != a.Code;
             }
             return new ProtocolScanResult
             {
@@ -54,16 +54,16 @@ public sealed class ProtocolScanService
     static Dictionary<string, int> Table<T>() where T : struct, Enum =>
         Enum.GetValues<T>().ToDictionary(e => e.ToString(), e => Convert.ToInt32(e));
 
-    static IEnumerable<ProtocolChange> Diff(string en, Dictionary<string, int> app, Dictionary<string, int> client)
+    static IEnumerable<ProtocolChange> Diff(string enumName, Dictionary<string, int> app, Dictionary<string, int> client)
     {
         var list = new List<ProtocolChange>();
         foreach (var (name, code) in app)
         {
-            if (!client.TryGetValue(name, out int c)) list.Add(new(ProtocolChangeType.Removed, en, name, code, null));
-            else if (c != code) list.Add(new(ProtocolChangeType.Shifted, en, name, code, c));
+            if (!client.TryGetValue(name, out int c)) list.Add(new(ProtocolChangeType.Removed, enumName, name, code, null));
+            else if (c != code) list.Add(new(ProtocolChangeType.Shifted, enumName, name, code, c));
         }
         foreach (var (name, c) in client)
-            if (!app.ContainsKey(name)) list.Add(new(ProtocolChangeType.Added, en, name, null, c));
+            if (!app.ContainsKey(name)) list.Add(new(ProtocolChangeType.Added, enumName, name, null, c));
         return list.OrderBy(c => c.Type).ThenBy(c => c.Name, StringComparer.Ordinal);
     }
 }

@@ -47,7 +47,7 @@ public sealed class RecapTracker
     private string? _factionCity;          // current faction city from standing/currency events
     private bool _dirty;
 
-    /// <summary>Injectable UTC clock (tests); real uses.</summary>
+    /// <summary>Injectable UTC clock for tests; defaults to DateTime.UtcNow.</summary>
     internal Func<DateTime> Now { get; set; } = () => DateTime.UtcNow;
 
     public RecapTracker(bool load = true) { if (load) Load(); }
@@ -93,14 +93,14 @@ public sealed class RecapTracker
     // Without base or additional fame the event is treated as a plain running total.
     private void ObserveFame(Dictionary<byte, object> p)
     {
-        var b = p.GetValueOrDefault(2).ObjectToLong() is { } base0 ? base0 / 10000.0 : 0;
-        var ct = p.GetValueOrDefault(10) is Array ? 0d : (p.GetValueOrDefault(10).ObjectToLong() is { } x10 ? x10 / 10000.0 : 0);
+        var baseFame = p.GetValueOrDefault(2).ObjectToLong() is { } rawBase ? rawBase / 10000.0 : 0;
+        var additionalFame = p.GetValueOrDefault(10) is Array ? 0d : (p.GetValueOrDefault(10).ObjectToLong() is { } rawAdditional ? rawAdditional / 10000.0 : 0);
         // With neither base nor additional fame the event is only a running total; this keeps a
         // bare total from being lost.
-        if (b <= 0 && ct <= 0) { ObserveFixTotal(RecapMetric.Fame, p, 1); return; }
+        if (baseFame <= 0 && additionalFame <= 0) { ObserveFixTotal(RecapMetric.Fame, p, 1); return; }
 
         // Key 5 flags premium: +50% of the base fame.
-        var premiumBonus = p.GetValueOrDefault(5).ObjectToBool() ? b * 0.5 : 0;
+        var premiumBonus = p.GetValueOrDefault(5).ObjectToBool() ? baseFame * 0.5 : 0;
         var eventBonus = 1.0;
         if (p.GetValueOrDefault(17) is float rawEventMultiplier)
         {
@@ -112,12 +112,12 @@ public sealed class RecapTracker
         }
         // Example: base 100, premium set, additional 20, key 17 = 0 gives (100 + 50 + 20) * 1 =
         // 170.
-        var pve = (b + premiumBonus + ct) * eventBonus;
+        var pve = (baseFame + premiumBonus + additionalFame) * eventBonus;
         if (pve > 0) AddGain(RecapMetric.Fame, pve);
         // Key 1 resets the baseline without adding a gain, so a later UpdateMoney-style total path
         // would not double count this fame.
-        if (p.GetValueOrDefault(1).ObjectToLong() is { } delta)
-            _lastTotal[RecapMetric.Fame] = delta / 10000.0;
+        if (p.GetValueOrDefault(1).ObjectToLong() is { } runningTotal)
+            _lastTotal[RecapMetric.Fame] = runningTotal / 10000.0;
     }
 
     // Loot silver: received (key 3) minus tax (key 5), fixed-point /10000. A missing tax

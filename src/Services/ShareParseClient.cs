@@ -31,7 +31,7 @@ public sealed record FightSharePayload(
 
 public sealed record FightShareResult(bool Ok, string Token, string Url);
 
-/// <summary>上传工会统战切片（由服务器 GroupToken 关联）。</summary>
+/// <summary>A guild raid slice upload, grouped by the server-issued GroupToken.</summary>
 public sealed record RaidSlicePayload(
     string GroupToken,
     DateTimeOffset StartedUtc,

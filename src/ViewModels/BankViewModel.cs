@@ -299,8 +299,8 @@ public partial class BankViewModel : ObservableObject
     {
         // Checking Length first keeps the '#' index check from throwing on an empty name.
         if (r.Unique.Length == 0 || r.Unique[0] == '#') return;
-        var w = await IconCache.GetAsync(r.Unique);
-        if (w is not null) r.Icon = w;
+        var icon = await IconCache.GetAsync(r.Unique);
+        if (icon is not null) r.Icon = icon;
     }
 
     /// <summary>Rebuilds the item results from the latest item snapshot,

@@ -34,7 +34,7 @@ internal static class DotColors
     };
 
     /// The same, but for a crop tile whose growth timer might not have been reported yet: an
-    /// occupied tile with no ready time is still a growing crop, so it goes MOSS instead of
+    /// occupied tile with no ready time is still a growing crop, so it goes GrowingUnknown instead of
     /// grey. Used by the plot-overview cards and the .veldero map.
     public static IBrush ForCrop(DateTime? readyAtUtc, DateTime nowUtc) =>
         readyAtUtc is { } r ? For(r, nowUtc) : GrowingUnknown;

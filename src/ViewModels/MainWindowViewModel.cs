@@ -293,8 +293,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         Dashboard.CaptureState = state;
         Dashboard.CaptureCaption = caption;
-        bool running = _capture.IsRunning;
-        Market.CaptureRunning = Events.CaptureRunning = Bank.CaptureRunning = running;
+        Market.CaptureRunning = Events.CaptureRunning = Bank.CaptureRunning = _capture.IsRunning;
     }
 
     private void ApplyFeedFlags()

@@ -27,7 +27,7 @@ public sealed partial class MeterRowVm : ObservableObject
     public long Id { get; }
 
     /// <summary>Usable bar-track width in px (bar strip minus its two 4px inset
-    /// gaps, measured 3.75.5: 126-4-4). Anchoring the 4px gap to BOTH edges
+    /// gaps: 126-4-4). Anchoring the 4px gap to BOTH edges
     /// and fixing only the width leaves per-bar slack that let bar edges
     /// jitter by up to 8px while widths animate; one constant never drifts.</summary>
     public const double BarTrackPx = 118d;
