@@ -15,9 +15,9 @@ partial class Program
     {
         // The screen formats with N0; the expected texts below use invariant separators.
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        var b = new Bank { pass = true, capturedAt = new DateTimeOffset(2026, 8, 1, 18, 30, 0, TimeSpan.Zero) };
+        var b = new BankCheckState { pass = true, capturedAt = new DateTimeOffset(2026, 8, 1, 18, 30, 0, TimeSpan.Zero) };
         var feed = new AssetOverviewFeed(persist: false);
-        feed.OnPacketBatch([Ev(Payload(ref b))]);
+        feed.OnPacketBatch([AssetOverviewResponse(AssetOverviewPayload(ref b))]);
 
         // --- decode ---
         var snap = feed.Latest;
@@ -36,31 +36,31 @@ partial class Program
             $"got {snap.CapturedAtUtc:o}", ref b);
 
         // --- Bank screen grouping ---
-        b.realVm = new BankViewModel(feed);
+        b.viewModel = new BankViewModel(feed);
         var cityName = ClusterNameMap.Shared.TryResolve("3007", out var n) ? n : "3007";
-        var city = Loc(cityName, ref b);
+        var city = LocationGroup(cityName, ref b);
         Check("vault grouped under its location", city is not null && city.Summary == "1 row · 456,789 silver"
             && city.Rows.Single() == new BankGroupRow("Vault", "-", "1,234", "456,789"),
-            $"groups={string.Join(", ", b.realVm.Locations.Select(g => g.Location))}", ref b);
-        var islands = Loc("Islands", ref b);
+            $"groups={string.Join(", ", b.viewModel.Locations.Select(g => g.Location))}", ref b);
+        var islands = LocationGroup("Islands", ref b);
         Check("island row under Islands with its owner", islands is not null && islands.CrestUri is null
             && islands.Rows.Single() == new BankGroupRow("Island", "Alt Char", "56", "12,000"), $"got {islands?.Rows.FirstOrDefault()}", ref b);
-        var hideouts = Loc("Hideouts", ref b);
-        var seed = ClusterNameMap.Shared.TryResolve("3005", out var s5) ? s5 : "3005";
+        var hideouts = LocationGroup("Hideouts", ref b);
+        var blackbankName = ClusterNameMap.Shared.TryResolve("3005", out var name) ? name : "3005";
         Check("blackbank tab under Hideouts, detail names the bank", hideouts is not null
-            && hideouts.Rows.Single() == new BankGroupRow("Blackbank", seed, "7", "500")
+            && hideouts.Rows.Single() == new BankGroupRow("Blackbank", blackbankName, "7", "500")
             && hideouts.CrestUri == "avares://VeldeRo.App/Assets/city-crest/black-market.png", $"got {hideouts?.Rows.FirstOrDefault()}", ref b);
-        Check("bank total without liquid", b.realVm.BankTotal == "469,289 silver" && !b.realVm.HasBreakdown, b.realVm.BankTotal, ref b);
+        Check("bank total without liquid", b.viewModel.BankTotal == "469,289 silver" && !b.viewModel.HasBreakdown, b.viewModel.BankTotal, ref b);
 
-        // --- wallet (Lab: an EVENT) ---
-        feed.OnPacketBatch([Lab("UpdateMoney", new() { [1] = 1234L * 10_000 })]);
+        // --- wallet (EventNow: an EVENT) ---
+        feed.OnPacketBatch([EventNow("UpdateMoney", new() { [1] = 1234L * 10_000 })]);
         Check("UpdateMoney event -> liquid silver /10^4", feed.Liquid?.Silver == 1234, $"liquid={feed.Liquid?.Silver}", ref b);
-        Check("screen total = banks + liquid", b.realVm.BankTotal == "470,523 silver"
-            && b.realVm.BankBreakdown == "469,289 in banks + 1,234 liquid", $"{b.realVm.BankTotal} / {b.realVm.BankBreakdown}", ref b);
-        Check("AssetOverview sent as an EVENT is left alone", Left(feed, Lab("AssetOverview", Payload(ref b))), "", ref b);
+        Check("screen total = banks + liquid", b.viewModel.BankTotal == "470,523 silver"
+            && b.viewModel.BankBreakdown == "469,289 in banks + 1,234 liquid", $"{b.viewModel.BankTotal} / {b.viewModel.BankBreakdown}", ref b);
+        Check("AssetOverview sent as an EVENT is left alone", IsLeftAlone(feed, EventNow("AssetOverview", AssetOverviewPayload(ref b))), "", ref b);
 
         // --- other responses (Other: a RESPONSE with another name) ---
-        Check("other response names are left alone", Left(feed, Other("AuctionGetOffers", Payload(ref b))), "", ref b);
+        Check("other response names are left alone", IsLeftAlone(feed, Other("AuctionGetOffers", AssetOverviewPayload(ref b))), "", ref b);
 
         // --- /bank/sync body ---
         var push = feed.BuildPush(optIn: false);
@@ -87,7 +87,7 @@ partial class Program
             && string.Join(",", items.Tabs.Select(t => $"{t.DisplayName}={t.ItemCount}")) == "Main=2,Gear=2",
             $"tabs={string.Join(",", items?.Tabs.Select(t => $"{t.DisplayName}={t.ItemCount}") ?? [])}", ref b);
         Check("unresolved item index shows as #<index>", items?.Stacks[2] is { UniqueName: "#4321", ResolvedName: "#4321", TabName: "Gear" }, $"got {items?.Stacks[2]}", ref b);
-        var vm = b.realVm;
+        var vm = b.viewModel;
         Check("All chip first and selected, all stacks listed", string.Join(",", vm.TabChips.Select(c => c.Label + c.Count)) == "All,Main2,Gear2"
             && vm.SelectedChip?.Filter is null && vm.Results.Count == 4 && vm.ResultSummary == "4 matches" && vm.HasItems,
             $"chips={string.Join(",", vm.TabChips.Select(c => c.Label + c.Count))} results={vm.Results.Count}", ref b);
@@ -109,7 +109,7 @@ partial class Program
     }
 
     // True when the packet changes neither the bank snapshot nor the wallet.
-    private static bool Left(AssetOverviewFeed feed, CapturedPacket p)
+    private static bool IsLeftAlone(AssetOverviewFeed feed, CapturedPacket p)
     {
         var (latest, liquid) = (feed.Latest, feed.Liquid);
         feed.OnPacketBatch([p]);

@@ -6,9 +6,9 @@ namespace VeldeRo.App;
 
 partial class Program
 {
-    private static void Check(string name, bool ok, string detail, ref Bank b) { System.Console.WriteLine($"bank-check: {name} {(ok ? "PASS" : "FAIL")}{(detail.Length > 0 ? " - " + detail : "")}"); b.pass &= ok; }
-    static CapturedPacket Ev(System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "RESPONSE", 0x00, "AssetOverview", p);
-    static System.Collections.Generic.Dictionary<byte, object?> Payload(ref Bank pl)
+    private static void Check(string name, bool ok, string detail, ref BankCheckState b) { System.Console.WriteLine($"bank-check: {name} {(ok ? "PASS" : "FAIL")}{(detail.Length > 0 ? " - " + detail : "")}"); b.pass &= ok; }
+    static CapturedPacket AssetOverviewResponse(System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "RESPONSE", 0x00, "AssetOverview", p);
+    static System.Collections.Generic.Dictionary<byte, object?> AssetOverviewPayload(ref BankCheckState pl)
     {
         // Keys 2 to 8 are parallel arrays, so index i of each one describes the same entry. For
         // example, entry 1 is 3003 with 3, 56, 120000000, "Alt Char" and "3003". Key 0 holds the
@@ -20,10 +20,10 @@ partial class Program
             { 6, new[] { "", "Alt Char", "" } },
             { 8, new[] { "", "3003", "BLACKBANK-3005" } } };
     }
-    static CapturedPacket Lab(string name, System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "EVENT", 0x00, name, p);
+    static CapturedPacket EventNow(string name, System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "EVENT", 0x00, name, p);
     static CapturedPacket Other(string name, System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "RESPONSE", 0x00, name, p);
     /// <summary>
     /// Returns null when no group has exactly this Location.
     /// </summary>
-    static BankLocationGroup? Loc(string n, ref Bank b) => b.realVm.Locations.FirstOrDefault(g => g.Location == n);
+    static BankLocationGroup? LocationGroup(string location, ref BankCheckState b) => b.viewModel.Locations.FirstOrDefault(g => g.Location == location);
 }

@@ -42,7 +42,7 @@ partial class Program
                           $"{result.ShiftedCount} shifted ({result.Changes.Count} changes total)");
         // Only the first 20 changes are printed; the rest are reported as a count below. A missing
         // code on either side prints as "-".
-        foreach (var c in System.Linq.Enumerable.Take(result.Changes, 20))
+        foreach (var c in result.Changes.Take(20))
             Console.WriteLine($"  {c.Type,-7} {c.Enum,-14} {c.Name} {c.AppCode?.ToString() ?? "-"} -> {c.ClientCode?.ToString() ?? "-"}");
         if (result.Changes.Count > 20)
             Console.WriteLine($"  ... and {result.Changes.Count - 20} more");

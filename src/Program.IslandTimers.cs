@@ -105,7 +105,7 @@ partial class Program
         Check("island projection -> summary with next-ready + growing count", summaryOrNull is { NextReadyUtc: not null } && summaryOrNull.GrowingCount > 0, $"got {summaryOrNull}");
         Check("new island tracked by default", summaryOrNull?.Tracked == true, $"got {summaryOrNull?.Tracked}");
         feed.SetTracked("isl1-check-guid", false);
-        Check("SetTracked toggles off", feed.Islands.First(s => s.InstanceGuid == "isl1-check-guid").Tracked == false, "");
+        Check("SetTracked toggles off", !feed.Islands.First(s => s.InstanceGuid == "isl1-check-guid").Tracked, "");
         // Tracking is switched back on because later sections reuse this island list.
         feed.SetTracked("isl1-check-guid", true);
 
@@ -170,7 +170,7 @@ partial class Program
             new System.Collections.Generic.Dictionary<byte, object?> { [0] = 901L, [3] = "T4_FARM_CARROT_SEED" })]);
         Check("NewBuilding relabels existing plot", feed.PlotsFor("isl4-check-guid").FirstOrDefault(t => t.ObjectId == 901L)?.Label == "Carrot", $"got {feed.PlotsFor("isl4-check-guid").FirstOrDefault(t => t.ObjectId == 901L)?.Label}");
 
-        // Phase signals
+        // Laborer dot states
         var dotNow = DateTime.UtcNow;
         // DotState maps a null ready time to "home", a future one to "on_job" and a past one to
         // "loot_ready". The UI depends on these exact strings.
@@ -278,10 +278,10 @@ partial class Program
         // --- World->slot mapping + variant picker + alt-slot rule ---
         Check("world->slot projects onto nearest slot", VeldeRo.App.Services.IslandLayout.PlayerStandard.WorldToNearestSlot(155.3f, 75.4f, false) == 1, $"got {VeldeRo.App.Services.IslandLayout.PlayerStandard.WorldToNearestSlot(155.3f, 75.4f, false)}");
         Check("world->slot off-grid -> null", VeldeRo.App.Services.IslandLayout.PlayerStandard.WorldToNearestSlot(99999f, 99999f, false) is null, "");
-        var s8 = VeldeRo.App.Services.IslandLayout.PlayerStandard.WorldToNearestSlot(139.9f, 110.2f, true);
+        var largeSlot = VeldeRo.App.Services.IslandLayout.PlayerStandard.WorldToNearestSlot(139.9f, 110.2f, true);
         // With largeOnly set, slots 17 and 18 must never be returned, even when the point lies
         // nearest to them.
-        Check("largeOnly never returns a small slot", s8 is { } ss && ss != 17 && ss != 18, $"got {VeldeRo.App.Services.IslandLayout.PlayerStandard.WorldToNearestSlot(139.9f, 110.2f, true)}");
+        Check("largeOnly never returns a small slot", largeSlot is { } ss && ss != 17 && ss != 18, $"got {VeldeRo.App.Services.IslandLayout.PlayerStandard.WorldToNearestSlot(139.9f, 110.2f, true)}");
         // Guild islands have no layout. Mists uses its own layout, and every other player area
         // falls back to the standard layout.
         Check("layout select: guild none, mists variant, standard else", VeldeRo.App.Services.IslandLayout.For("Forest", true) == null && VeldeRo.App.Services.IslandLayout.For("Mists", false)?.Id == "player-mists" && VeldeRo.App.Services.IslandLayout.For("Highland", false)?.Id == "player-standard", "");
@@ -347,13 +347,13 @@ partial class Program
         // all 25 are loot-ready.
         long rosterStart = DateTime.UtcNow.AddHours(-1).Ticks;
         long rosterEnd = DateTime.UtcNow.AddHours(22).Ticks;
-        var rosterClock = new System.Collections.Generic.List<VeldeRo.App.Services.CapturedPacket>();
+        var rosterPackets = new System.Collections.Generic.List<VeldeRo.App.Services.CapturedPacket>();
         for (int i = 0; i < 25; i++)
         {
-            rosterClock.Add(EventPacket("LaborerObjectInfo", new System.Collections.Generic.Dictionary<byte, object?> { [0] = 2000L + i, [1] = "Lab", [2] = i.ToString(), [8] = rosterStart }));
+            rosterPackets.Add(EventPacket("LaborerObjectInfo", new System.Collections.Generic.Dictionary<byte, object?> { [0] = 2000L + i, [1] = "Lab", [2] = i.ToString(), [8] = rosterStart }));
         }
         // All 25 arrive in one batch; the roster must not be capped below this size.
-        feed.OnPacketBatch(rosterClock);
+        feed.OnPacketBatch(rosterPackets);
         int rosterOnJob = feed.PlotsFor("isl-roster-guid").Count(t => t.Kind == VeldeRo.App.Services.IslandTimerKind.Laborer);
         Check("full roster of 25 laborers captured (all loot-ready)", rosterOnJob == 25 && feed.PlotsFor("isl-roster-guid").Where(t => t.Kind == VeldeRo.App.Services.IslandTimerKind.Laborer).All(t => t.HasActiveJob && t.ReadyAtUtc <= DateTime.UtcNow), $"got {rosterOnJob}");
         // Three of them get new jobs; the rest stay loot-ready.
@@ -365,9 +365,9 @@ partial class Program
         });
         int rosterAfter = feed.PlotsFor("isl-roster-guid").Count(t => t.Kind == VeldeRo.App.Services.IslandTimerKind.Laborer);
         int handled = feed.PlotsFor("isl-roster-guid").Count(t => t.Kind == VeldeRo.App.Services.IslandTimerKind.Laborer && t.ReadyAtUtc > DateTime.UtcNow);
-        int notYet = feed.PlotsFor("isl-roster-guid").Count(t => t.Kind == VeldeRo.App.Services.IslandTimerKind.Laborer && t.HasActiveJob && t.ReadyAtUtc <= DateTime.UtcNow);
+        int lootReady = feed.PlotsFor("isl-roster-guid").Count(t => t.Kind == VeldeRo.App.Services.IslandTimerKind.Laborer && t.HasActiveJob && t.ReadyAtUtc <= DateTime.UtcNow);
         Check("roster STAYS at 25 after only 3 re-broadcast (no wholesale replace)", rosterAfter == 25, $"got {rosterAfter}");
-        Check("the 3 handled flip to on-job, the other 22 keep loot-ready", handled == 3 && notYet == 22, $"onJob={handled} loot={notYet}");
+        Check("the 3 handled flip to on-job, the other 22 keep loot-ready", handled == 3 && lootReady == 22, $"onJob={handled} loot={lootReady}");
         // A re-send under a new objectId dedups by name.
         feed.OnPacketBatch([EventPacket("LaborerObjectInfo",
             new System.Collections.Generic.Dictionary<byte, object?> { [0] = 9002L, [1] = "Lab", [2] = "2", [8] = rosterEnd })]);
@@ -478,8 +478,8 @@ partial class Program
         // position, job flag and exact ready time, and the old row must be gone.
         feed.OnPacketBatch([EventPacket("LaborerObjectInfo", new System.Collections.Generic.Dictionary<byte, object?> { [0] = 9500L, [1] = "Up", [2] = "Grade" })]);
         var upRows = feed.PlotsFor("isl-upgrade-guid").Where(t => t.Kind == VeldeRo.App.Services.IslandTimerKind.Laborer).ToList();
-        var nl = upRows.FirstOrDefault();
-        Check("tier upgrade (new objectId) carries tier + map slot + job onto the new row, no duplicate", upRows.Count == 1 && nl is { Tier: "T4 Mage", HasActiveJob: true, PosX: 500 } && nl.ReadyAtUtc == cur.ReadyAtUtc, $"count={upRows.Count} tier={nl?.Tier} job={nl?.HasActiveJob} pos={nl?.PosX}");
+        var upgradedRow = upRows.FirstOrDefault();
+        Check("tier upgrade (new objectId) carries tier + map slot + job onto the new row, no duplicate", upRows.Count == 1 && upgradedRow is { Tier: "T4 Mage", HasActiveJob: true, PosX: 500 } && upgradedRow.ReadyAtUtc == cur.ReadyAtUtc, $"count={upRows.Count} tier={upgradedRow?.Tier} job={upgradedRow?.HasActiveJob} pos={upgradedRow?.PosX}");
 
         // --- Feed level in key12 without key1 classifies as Pasture ---
         feed.CurrentInstanceGuid = "isl-pasture-guid";
@@ -520,18 +520,18 @@ partial class Program
         // A harvested tile is removed until it is replanted, which also drops its focus flag.
         Check("harvest empties the tile (removed until replanted)", feed.PlotsFor("isl-focus-guid").All(t => t.ObjectId != 858L), "");
         Check("harvest clears the focus flag (no focused tile remains)", feed.PlotsFor("isl-focus-guid").Count(t => t.Focused) == 0, "");
-        var end = feed.HarvestsFor("isl-focus-guid").LastOrDefault();
-        Check("harvest yield recorded (seed + 14 cabbage + 2 worms)", end is { ObjectId: 858L, Items: { } items, Counts: { } counts }
+        var lastHarvest = feed.HarvestsFor("isl-focus-guid").LastOrDefault();
+        Check("harvest yield recorded (seed + 14 cabbage + 2 worms)", lastHarvest is { ObjectId: 858L, Items: { } items, Counts: { } counts }
             && items.SequenceEqual(new[] { "T5_FARM_CABBAGE_SEED", "T5_CABBAGE", "T1_WORM" })
-            && counts.SequenceEqual(new[] { 1, 14, 2 }), $"got {(end is not null ? string.Join(",", end.Items.Zip(end.Counts, (a, b) => $"{a}:{b}")) : "null")}");
-        int fin = feed.HarvestsFor("isl-focus-guid").Count;
+            && counts.SequenceEqual(new[] { 1, 14, 2 }), $"got {(lastHarvest is not null ? string.Join(",", lastHarvest.Items.Zip(lastHarvest.Counts, (a, b) => $"{a}:{b}")) : "null")}");
+        int harvestCount = feed.HarvestsFor("isl-focus-guid").Count;
         // A response whose key255 matches no pending request must add no harvest record.
         feed.OnPacketBatch([ResponsePacket("FarmableHarvest",
             new System.Collections.Generic.Dictionary<byte, object?>
             {
                 [0] = new[] { "T5_CABBAGE" }, [1] = new[] { 8 }, [255] = 99, // no matching request -> ignored
             })]);
-        Check("stray harvest response (no matching request) is ignored", feed.HarvestsFor("isl-focus-guid").Count == fin, $"got {feed.HarvestsFor("isl-focus-guid").Count} vs {fin}");
+        Check("stray harvest response (no matching request) is ignored", feed.HarvestsFor("isl-focus-guid").Count == harvestCount, $"got {feed.HarvestsFor("isl-focus-guid").Count} vs {harvestCount}");
         // The summary names each item in plain words: the seed as "seed back", and plurals such as
         // "2 worms".
         var summary = VeldeRo.App.Services.IslandTimersFeed.FormatHarvestSummary(new[] { ("T5_CABBAGE", 14), ("T5_FARM_CABBAGE_SEED", 1), ("T1_WORM", 2) });

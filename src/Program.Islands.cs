@@ -12,13 +12,13 @@ partial class Program
     // models over hand-built data, offline, writing nothing to the data folder.
     static int IslandsCheck()
     {
-        var a = new Islands { pass = true };
+        var a = new IslandsCheckState { pass = true };
         var t0 = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
         var now = DateTime.UtcNow;
 
         // --- wallet silver (balance x 10^4): the later capture wins, whatever the arrival order ---
         var wallet = new AssetOverviewFeed(persist: false);
-        wallet.OnPacketBatch([Packet("UpdateMoney", t0.AddMinutes(1), IdMsg(1234)), Packet("UpdateMoney", t0, IdMsg(999))]);
+        wallet.OnPacketBatch([Packet("UpdateMoney", t0.AddMinutes(1), UpdateMoneyMsg(1234)), Packet("UpdateMoney", t0, UpdateMoneyMsg(999))]);
         Check("balance message -> wallet silver / 10^4, later capture wins", wallet.Liquid == new WalletSilver(1234, t0.AddMinutes(1)), $"got {wallet.Liquid}", ref a);
         wallet.OnPacketBatch([Packet("AddSilver", t0.AddMinutes(2), AddSilverMsg(1500))]);
         Check("AddSilver push -> wallet silver / 10^4", wallet.Liquid == new WalletSilver(1500, t0.AddMinutes(2)), $"got {wallet.Liquid}", ref a);
@@ -28,7 +28,7 @@ partial class Program
         // --- session recap: a rise of the balance is a gain; might and favor arrive scaled ---
         var recap = new RecapTracker(load: false);
         recap.Start();
-        recap.OnPacketBatch([EvT("UpdateMoney", t0, IdMsg(1000)), EvT("UpdateMoney", t0.AddSeconds(1), IdMsg(1234)),
+        recap.OnPacketBatch([EvT("UpdateMoney", t0, UpdateMoneyMsg(1000)), EvT("UpdateMoney", t0.AddSeconds(1), UpdateMoneyMsg(1234)),
             IslandsEv("MightAndFavorReceivedEvent", MightFavorMsg(5, 2))]);
         Check("balance rise -> silver gain", recap.SessionTotal(RecapMetric.Silver) == 234, $"got {recap.SessionTotal(RecapMetric.Silver)}", ref a);
         Check("might and favor / 10^4", recap.SessionTotal(RecapMetric.Might) == 5 && recap.SessionTotal(RecapMetric.Favor) == 2,

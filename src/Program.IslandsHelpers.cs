@@ -1,16 +1,17 @@
 using VeldeRo.App.Services;
+using VeldeRo.PhotonWire;
 
 namespace VeldeRo.App;
 
 partial class Program
 {
-    private static void Check(string name, bool ok, string detail, ref Islands a)
+    private static void Check(string name, bool ok, string detail, ref IslandsCheckState a)
     { System.Console.WriteLine($"islands-check: {name} {(ok ? "PASS" : "FAIL")}{(detail.Length > 0 ? " - " + detail : "")}"); a.pass &= ok; }
     static CapturedPacket IslandsEv(string name, System.Collections.Generic.Dictionary<byte, object?> p) => new(System.DateTime.UtcNow, "EVENT", 0, name, p);
     /// <summary>
     /// Balances are sent scaled by 10^4, so a displayTotal of 1234 is sent as 12340000.
     /// </summary>
-    static System.Collections.Generic.Dictionary<byte, object?> IdMsg(long displayTotal) => new() { { 1, displayTotal * 10_000L } };
+    static System.Collections.Generic.Dictionary<byte, object?> UpdateMoneyMsg(long displayTotal) => new() { { 1, displayTotal * 10_000L } };
     /// <summary>A key-1 AddSilver push: key 1 = balance * 10^4.</summary>
     static System.Collections.Generic.Dictionary<byte, object?> AddSilverMsg(long displayTotal) =>
         new() { { 1, displayTotal * 10_000L } };
@@ -34,6 +35,6 @@ partial class Program
     /// <summary>
     /// Builds a NewCharacter event with code 29 at the given time.
     /// </summary>
-    static CapturedPacket CharacterPacket(System.DateTime utc, System.Collections.Generic.Dictionary<byte, object?> p) => new(utc, "EVENT", 29, "NewCharacter", p);
+    static CapturedPacket CharacterPacket(System.DateTime utc, System.Collections.Generic.Dictionary<byte, object?> p) => new(utc, "EVENT", (short)EventCodes.NewCharacter, "NewCharacter", p);
     static EntityRegistry.CharacterSighting Sighting(long id, string name, string? guild, System.DateTime utc) => new(id, name, guild, utc);
 }

@@ -28,7 +28,7 @@ partial class Program
         });
         var got = dec.Decode(Dg(PhotonWriter.Reliable(ev, 1)), t0);
         var p0 = got.FirstOrDefault();
-        Check("event -> EVENT 29 NewCharacter", got.Count == 1 && p0!.Kind == "EVENT" && p0.Code == 29
+        Check("event -> EVENT 29 NewCharacter", got.Count == 1 && p0!.Kind == "EVENT" && p0.Code == (short)EventCodes.NewCharacter
             && p0.Name == "NewCharacter" && p0.Utc == t0, Show(got));
         Check("event values: long, string, GUID bytes, null, float",
             p0 != null && p0.Parameters[0] is long l && l == 4_000_000_000L && p0.Parameters[1] is "Alice"
