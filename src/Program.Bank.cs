@@ -52,7 +52,7 @@ partial class Program
             && hideouts.CrestUri == "avares://VeldeRo.App/Assets/city-crest/black-market.png", $"got {hideouts?.Rows.FirstOrDefault()}", ref b);
         Check("bank total without liquid", b.viewModel.BankTotal == "469,289 silver" && !b.viewModel.HasBreakdown, b.viewModel.BankTotal, ref b);
 
-        // --- wallet (EventNow: an EVENT) ---
+        // --- wallet (an EVENT) ---
         feed.OnPacketBatch([EventNow("UpdateMoney", new() { [1] = 1234L * 10_000 })]);
         Check("UpdateMoney event -> liquid silver /10^4", feed.Liquid?.Silver == 1234, $"liquid={feed.Liquid?.Silver}", ref b);
         Check("screen total = banks + liquid", b.viewModel.BankTotal == "470,523 silver"

@@ -108,7 +108,7 @@ public sealed class RecapTracker
             eventBonus = 1 + rawEventMultiplier;
             // A zero or negative extra multiplier leaves eventBonus at 1, so only a positive key 17
             // (a bonus period) scales the fame.
-            if ((eventBonus - 1) * 100 <= 0) eventBonus = 1;
+            if (rawEventMultiplier <= 0) eventBonus = 1;
         }
         // Example: base 100, premium set, additional 20, key 17 = 0 gives (100 + 50 + 20) * 1 =
         // 170.
